@@ -74,6 +74,23 @@ public sealed partial class FluidSystem {
 	/// otherwise the result is null.
 	/// </summary>
 	private static Machine PortSegment(Machine machine, bool output, Dictionary<Vector2Int, Machine> cells) => cells.TryGetValue(machine.Port(output), out var p) && OpenSide(p, machine.Port(output), machine.Facing * (output ? -1 : 1)) ? p : null;
+	/// <summary>
+	/// Judges a layout change without making it: existing leaves and candidate arrives (either may
+	/// be null). Refuses when a conduit group would then hold oil and processed fuel together,
+	/// counting its own buffers and those at the ports attached to it. A candidate with existing's
+	/// Id holds existing's contents.
+	/// </summary>
+	public bool CanChange(Machine existing, Machine candidate) {
+		var nodes = factory.Machines.Where(m => m != existing).ToList(); if (candidate != null) nodes.Add(candidate);
+		var cells = Cells(nodes);
+		Machine Holder(Machine m) => existing != null && m == candidate && candidate.Id == existing.Id ? existing : m;
+		foreach (var group in Groups(nodes, cells)) {
+			var buffers = group.Select(m => Holder(m).Fluid).ToList();
+			foreach (var m in nodes) { if (HasInput(m) && group.Contains(PortSegment(m, false, cells))) buffers.Add(Holder(m).Fluid); if (HasOutput(m) && group.Contains(PortSegment(m, true, cells))) buffers.Add(m.Kind == Item.Refinery ? Holder(m).Product : Holder(m).Fluid); }
+			if (buffers.Any(b => b.Amount > 0.0001f && b.Kind == Liquid.Oil) && buffers.Any(b => b.Amount > 0.0001f && b.Kind == Liquid.Fuel)) return false;
+		}
+		return true;
+	}
 	public bool CanConnect(Machine candidate) => CanChange(null, candidate);
 	public bool CanRotate(Machine rotating, Machine candidate) => CanChange(rotating, candidate);
 	public void Rebuild() {

@@ -13,6 +13,7 @@ using UnityEngine;
 
 namespace FactoryPrototype {
   public sealed class GameplayConfiguration {
+    public const int ExpectedVersion = 6;
     public BuildingsSettings Buildings { get; }
     public RecipesSettings RecipeSettings { get; }
     public LogisticsSettings Logistics { get; }

@@ -20,6 +20,14 @@ namespace FactoryPrototype {
     /// </summary>
     readonly List<int> lines;
 
+    public GameplayJsonReader(string json, string file) : base(new System.IO.StringReader(json)) {
+      this.json = json;
+      this.file = file;
+      lines = new List<int> { 0 };
+      for (int i = 0; i < json.Length; i++)
+        if (json[i] == '\n' || (json[i] == '\r' && (i + 1 == json.Length || json[i + 1] != '\n'))) lines.Add(i + 1);
+    }
+
     public override bool Read() {
       if (!base.Read()) return false;
       if ((TokenType == JsonToken.PropertyName || TokenType == JsonToken.String) && QuoteChar != '"')

@@ -30,23 +30,23 @@ namespace FactoryPrototype {
    if(!Live(selected)){Message="Select a building before transferring items.";return;}
    // With no slot chosen, a fast click empties every item type from the output, and from inputs
    // the building allows withdrawing, halving each amount when right is set.
-   if(item==Item.Empty){blocked="Selected building has no available input or output items.";foreach(Item resource in System.Enum.GetValues(typeof(Item))){Inventory[] sources={selected.Input,selected.Output};foreach(var source in sources)if(source!=selected.Input||selected.CanWithdraw(resource)){int taken=source.Take(resource,Amount(source[resource],right));factory.Global.Add(resource,taken);moved+=taken;}}}
+   if(item==Item.None){blocked="Selected building has no available input or output items.";foreach(Item resource in System.Enum.GetValues(typeof(Item))){Inventory[] sources={selected.Input,selected.Output};foreach(var source in sources)if(source!=selected.Input||selected.CanWithdraw(resource)){int taken=source.Take(resource,Amount(source[resource],right));factory.Global.Add(resource,taken);moved+=taken;}}}
    else{blocked=factory.Global[item]==0?"Global slot is empty.":selected.InputBlockReason(item);moved=factory.Feed(selected,item,Amount(factory.Global[item],right));}
   }
-  else if(Count>0){if(item!=Item.Empty&&item!=Type){Message="Choose the held item's slot or empty storage space.";return;}Item source=Type;moved=held.Take(source,right?1:Count);factory.Global.Add(source,moved);}
+  else if(Count>0){if(item!=Item.None&&item!=Type){Message="Choose the held item's slot or empty storage space.";return;}Item source=Type;moved=held.Take(source,right?1:Count);factory.Global.Add(source,moved);}
   else moved=Pickup(factory.Global,item,right);
   // After a partial fast feed, the building's block reason is appended to explain why stock stayed
   // in storage.
-  Report(moved,blocked??"No available items to transfer.");if(fast&&item!=Item.Empty&&moved>0&&factory.Global[item]>0&&selected.InputBlockReason(item)!=null)Message+=" "+selected.InputBlockReason(item);}
+  Report(moved,blocked??"No available items to transfer.");if(fast&&item!=Item.None&&moved>0&&factory.Global[item]>0&&selected.InputBlockReason(item)!=null)Message+=" "+selected.InputBlockReason(item);}
   /// <summary>
   /// An input slot can refuse to release an item the building is still using.
   /// </summary>
-  public void Machine(Machine machine,bool output,Item item,bool right,bool fast){if(!Live(machine)){Return();Message="Building is no longer available; held items returned to global storage.";return;}if(!output&&item!=Item.Empty&&!machine.CanWithdraw(item)){Message="Drill upgrade is in use by the expedition.";return;}int moved=0;
+  public void Machine(Machine machine,bool output,Item item,bool right,bool fast){if(!Live(machine)){Return();Message="Building is no longer available; held items returned to global storage.";return;}if(!output&&item!=Item.None&&!machine.CanWithdraw(item)){Message="Drill upgrade is in use by the expedition.";return;}int moved=0;
    // A fast click on the empty slot feeds every item type from global storage into the building.
    // On a specific slot it moves that buffer's stock into storage instead.
-   if(fast){if(item==Item.Empty)foreach(Item resource in System.Enum.GetValues(typeof(Item)))moved+=factory.Feed(machine,resource,Amount(factory.Global[resource],right));else{Inventory source=output?machine.Output:machine.Input;moved=source.Take(item,Amount(source[item],right));factory.Global.Add(item,moved);}}
-   else{if(Count>0){if(item!=Item.Empty&&item!=Type){Message="This slot is for "+Catalog.Name(item)+".";return;}if(output&&machine.Kind!=Item.Chest&&!Catalog.IsBelt(machine.Kind)){Message="Production output is take-only. Use an accepted input slot.";return;}Item source=Type;moved=machine.Accept(source,right?1:Count,factory.Global);held.Take(source,moved);ReportDeposit(machine,source,moved);return;}moved=Pickup(output?machine.Output:machine.Input,item,right);}
-   Report(moved,item==Item.Empty?"No compatible global stock, or accepted buffers are full.":"Slot is empty; committed ingredients cannot be withdrawn.");}
+   if(fast){if(item==Item.None)foreach(Item resource in System.Enum.GetValues(typeof(Item)))moved+=factory.Feed(machine,resource,Amount(factory.Global[resource],right));else{Inventory source=output?machine.Output:machine.Input;moved=source.Take(item,Amount(source[item],right));factory.Global.Add(item,moved);}}
+   else{if(Count>0){if(item!=Item.None&&item!=Type){Message="This slot is for "+Catalog.Name(item)+".";return;}if(output&&machine.Kind!=Item.Chest&&!Catalog.IsBelt(machine.Kind)){Message="Production output is take-only. Use an accepted input slot.";return;}Item source=Type;moved=machine.Accept(source,right?1:Count,factory.Global);held.Take(source,moved);ReportDeposit(machine,source,moved);return;}moved=Pickup(output?machine.Output:machine.Input,item,right);}
+   Report(moved,item==Item.None?"No compatible global stock, or accepted buffers are full.":"Slot is empty; committed ingredients cannot be withdrawn.");}
 /// <summary>
 /// Deposits onto the building as a whole. Accept decides which buffer receives the items, and only
 /// the accepted amount leaves the cursor.

@@ -18,7 +18,7 @@ public sealed class Logistics {
  /// The pickup is the tile behind the inserter and the target is the tile ahead. State records the
  /// reason for idling.
  /// </summary>
- public bool InserterReady(Machine m){Machine pickup=factory.At(m.Position-m.Facing),target=factory.At(m.Position+m.Facing);bool ready=pickup!=null&&target!=null&&pickup.Output.First!=Item.Empty&&target.Accepts(pickup.Output.First);m.State=ready?"Working":pickup==null||pickup.Output.Total==0?"Waiting for output":"Destination blocked";return ready;}
+ public bool InserterReady(Machine m){Machine pickup=factory.At(m.Position-m.Facing),target=factory.At(m.Position+m.Facing);bool ready=pickup!=null&&target!=null&&pickup.Output.First!=Item.None&&target.Accepts(pickup.Output.First);m.State=ready?"Working":pickup==null||pickup.Output.Total==0?"Waiting for output":"Destination blocked";return ready;}
   /// <summary>
   /// A large dt can move several items in one call. Leftover progress carries over only while the
   /// inserter stays ready; otherwise it resets to zero.

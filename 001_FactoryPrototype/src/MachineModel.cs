@@ -237,7 +237,7 @@ namespace FactoryPrototype
             int accepted = 0;
             for (; accepted < count && Accepts(item); accepted++)
                 (Kind == Item.Hub ? global :
-                 Kind == Item.Chest || Catalog.IsBelt(Kind) ? Output : Input).Add(item);
+                 Kind == Item.Chest || Catalog.IsBelt(Kind) ? Output : Input).Add(item, 1);
             return accepted;
         }
 

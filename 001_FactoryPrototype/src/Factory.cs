@@ -202,6 +202,35 @@ namespace FactoryPrototype
         }
 
         /// <summary>
+        /// Turns a placed machine a quarter turn (direction +1 or −1), judging the turned copy as
+        /// placement does. Pipes keep rotation 0, and a machine in use by a trip stays put. Only
+        /// the 2×1 splitter changes its footprint, which moves its cells and building support.
+        /// </summary>
+        public bool Rotate(Machine machine, int direction, out string error)
+        {
+            error = null;
+            if (machine == null || !Machines.Contains(machine) || machine.TripInUse || machine.Kind == Item.Pipe)
+            { error = machine?.TripInUse == true ? "Building is in use by the expedition." : "This building cannot be rotated."; return false; }
+            var turned = new Machine(Config, machine.Id, machine.Kind, machine.Position, (machine.Rotation + direction + 4) % 4)
+            { UndergroundExit = machine.UndergroundExit };
+            if (!Exploration.Contains(new RectInt(turned.Position, turned.Size))) error = "Build entirely inside revealed terrain.";
+            else if (turned.Cells.Any(c => At(c) != null && At(c) != machine)) error = "Building overlap";
+            else if (!Fluids.CanRotate(machine, turned)) error = "Cannot mix oil and processed fuel. Discard the connected sections first.";
+            if (error != null) return false;
+            var footprint = new RectInt(machine.Position, machine.Size);
+            foreach (var c in machine.Cells) occupied.Remove(c);
+            machine.Rotation = turned.Rotation;
+            foreach (var c in machine.Cells) occupied.Add(c, machine);
+            if (turned.Size != footprint.size)
+            {
+                Exploration.AddBuilding(new RectInt(machine.Position, machine.Size), Config.FactoryStart.Exploration.BuildingRadius);
+                Exploration.RemoveBuilding(footprint, Config.FactoryStart.Exploration.BuildingRadius);
+                OccupancyChanged?.Invoke(footprint); OccupancyChanged?.Invoke(new RectInt(machine.Position, machine.Size));
+            }
+            RebuildConnections(); return true;
+        }
+
+        /// <summary>
         /// Refuses a machine that is in use by a trip or whose removal Fluids rejects; the null
         /// argument stands for removal. On success the building item and the contents of Input,
         /// Output and Committed go back to Global, and an extractor's well is freed.

@@ -57,7 +57,7 @@ namespace FactoryPrototype
             group.blocksRaycasts = false;
             group.interactable = false;
             root.GetComponent<Image>().raycastTarget = false;
-            ItemSymbol.Create(root, result.Oil ? Item.Oil : Item.Iron, new Vector2(10, -8), new Vector2(22, 22),
+            ItemSymbol.Create(root, result.Oil ? Item.Extractor : Item.Ore, new Vector2(10, -8), new Vector2(22, 22),
                 result.Oil ? Liquid.Oil : Liquid.None);
             ui.Label(root, result.Oil ? "Oil discovery" : "Iron discovery", 14, new Vector2(40, -5),
                     new Vector2(122, 28))

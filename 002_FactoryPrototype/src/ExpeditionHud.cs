@@ -81,7 +81,7 @@ namespace FactoryPrototype
             lander = Panel("Lander", Vector2.one, new(-12, -76), new(400, 170));
             ui.Label(lander, "Lander", 20, new(14, -12), new(320, 28));
             Divide(lander, -50, 372);
-            ItemSymbol.Create(lander, Item.Bar, new(14, -62), new(28, 28));
+            ItemSymbol.Create(lander, Item.Salvage, new(14, -62), new(28, 28));
             ui.Label(lander, "Salvage", 16, new(52, -64), new(176, 28));
             cargo = Value(lander, new(256, -64), new(130, 28));
             assist = ui.Button(lander, "Assist [B]", new(14, -112), new(108, 42), () =>
@@ -183,7 +183,7 @@ namespace FactoryPrototype
             name.text = Expedition.TerrainName(tile);
             // Void tiles show that they cannot be mined. Other tiles compare their current
             // durability with the initial durability sampled at the cell centre.
-            integrity.text = tile == Terrain.Void ? "Cannot be mined" :
+            integrity.text = tile == Terrain.Boundary ? "Cannot be mined" :
                 Integrity(expedition.Durability[cell.x, cell.y], expedition.InitialDurability((Vector2)cell + Vector2.one * .5f));
         }
     }

@@ -378,11 +378,11 @@ namespace FactoryPrototype
                 // For example, a non-belt output machine with OutputCapacity 20 and no unlimited
                 // output gives "Output · take only · capacity 20".
                 return output
-                    ? (machine.Kind == Item.FuelTank || Catalog.IsBelt(machine.Kind) ? "Storage · deposit/take" : "Output · take only") +
+                    ? (machine.Kind == Item.Chest || Catalog.IsBelt(machine.Kind) ? "Storage · deposit/take" : "Output · take only") +
                             (machine.UnlimitedOutput ? " · no storage cap" : " · capacity " + machine.OutputCapacity)
                     : "Input · capacity " + machine.InputCapacity(item) +
-                        (machine.TripInUse && item == Item.TripUpgrade ? " · in use"
-                         : item == Item.TripPack
+                        (machine.TripInUse && item == Item.DrillUpgrade ? " · in use"
+                         : item == Item.Pack
                             ? " · using " + machine.SelectedPacks + " · strength " + game.Session.Config.PackStrength(machine.SelectedPacks).ToString("0.00")
                         : " · deposit/take uncommitted items") +
                         (machine.InputBlockReason(item) != null ? " · " + machine.InputBlockReason(item) : "");
@@ -537,6 +537,7 @@ namespace FactoryPrototype
         private static readonly Dictionary<Liquid, ItemArt> liquids = new Dictionary<Liquid, ItemArt>();
         public readonly Texture2D Texture;
         public readonly Rect Uv;
+        public float Aspect => Uv.width * Texture.width / (Uv.height * Texture.height);
 
         /// <summary>
         /// Throws at once when the texture resource is missing, so no entry without art is ever
@@ -571,10 +572,10 @@ namespace FactoryPrototype
             Rect uv = new Rect(0, 0, 1, 1);
             string resource;
             if (PaintedArt.TryGetConnectionSprite(item, 0, out var connectionSprite)) resource = connectionSprite;
-            else if (item == Item.Frame) { resource = "FactorySupport"; uv = PaintedArt.Uv(4, 3, 2); }
+            else if (item == Item.Ore) { resource = "FactorySupport"; uv = PaintedArt.Uv(4, 3, 2); }
             else resource = item == Item.Plate ? "ItemPlate" : item == Item.Gear ? "ItemGear"
-                : item == Item.Salvage ? "ItemSalvage" : item == Item.TripPack ? "ItemPack"
-                : item == Item.TripUpgrade ? "ItemDrillUpgrade"
+                : item == Item.Salvage ? "ItemSalvage" : item == Item.Pack ? "ItemPack"
+                : item == Item.DrillUpgrade ? "ItemDrillUpgrade"
                 : throw new ArgumentOutOfRangeException(nameof(item));
             value = new ItemArt(resource, uv);
             items.Add(item, value);

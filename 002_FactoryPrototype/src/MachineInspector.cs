@@ -79,27 +79,27 @@ namespace FactoryPrototype
         void Build()
         {
             // Launch pads show only the loadout layout and skip every other section.
-            if (machine.Kind == MachineKind.LaunchPad)
+            if (machine.Kind == Item.LaunchDepot)
             {
                 BuildLaunch();
                 return;
             }
 
-            if (machine.Kind == MachineKind.Inventory || machine.Kind == MachineKind.GlobalInventory)
+            if (machine.Kind == Item.Chest || machine.Kind == Item.Hub)
             {
                 // The grid has six 62 px columns. Item.None's slot comes first, followed by one
                 // output-mode slot for every other enum value.
-                var grid = Grid(root, machine.Kind == MachineKind.GlobalInventory ? "Global inventory" : "Stored items", 6, 62);
-                Slot(grid, Item.None, true, null, machine.Kind == MachineKind.GlobalInventory);
+                var grid = Grid(root, machine.Kind == Item.Hub ? "Global inventory" : "Stored items", 6, 62);
+                Slot(grid, Item.None, true, null, machine.Kind == Item.Hub);
                 foreach (Item item in Enum.GetValues(typeof(Item)))
-                    if (item != Item.None) Slot(grid, item, true, null, machine.Kind == MachineKind.GlobalInventory);
+                    if (item != Item.None) Slot(grid, item, true, null, machine.Kind == Item.Hub);
                 return;
             }
 
             // An assembler with no recipe gets a selector box. It is 132 px tall with a centred
             // icon above the button, or 64 px with only the button when output is still waiting to
             // be taken.
-            if (machine.Kind == MachineKind.Assembler && machine.Recipe == null)
+            if (machine.Kind == Item.Assembler && machine.Recipe == null)
             {
                 var hasOutput = machine.Output.Total > 0;
                 var selectorHeight = hasOutput ? 64f : 132f;
@@ -127,7 +127,7 @@ namespace FactoryPrototype
 
             // An assembler with no recipe that still holds output also gets the production slots,
             // below the selector, so leftover products can be taken out.
-            if (machine.Kind == MachineKind.Miner || machine.Recipe != null || (machine.Kind == MachineKind.Assembler && machine.Output.Total > 0))
+            if (machine.Kind == Item.Miner || machine.Recipe != null || (machine.Kind == Item.Assembler && machine.Output.Total > 0))
             {
                 var slots = ui.Box(root, "Production slots", Vector2.up, Vector2.up, Vector2.zero, new Vector2(408f, 104), Color.clear);
                 slots.gameObject.AddComponent<LayoutElement>().preferredHeight = 104;
@@ -139,7 +139,7 @@ namespace FactoryPrototype
                 if (machine.Recipe != null) foreach (var item in machine.Recipe.Ingredients) Slot(input, item.Key);
                 // Miners get no flow arrow, so flow stays null for them and Refresh skips
                 // positioning it.
-                if (machine.Kind != MachineKind.Miner)
+                if (machine.Kind != Item.Miner)
                 {
                     var symbol = new GameObject("Production flow", typeof(RectTransform), typeof(ActionSymbol));
                     symbol.transform.SetParent(slots, false);
@@ -163,7 +163,7 @@ namespace FactoryPrototype
                 // A slot is shown while the machine holds that item, when the item is the recipe's
                 // item, or for iron ore on a miner. The predicate captures a local copy of the
                 // item.
-                foreach (Item item in Enum.GetValues(typeof(Item))) if (item != Item.None) { Item captured = item; Slot(output, captured, true, () => machine.Output[captured] > 0 || captured == machine.RecipeItem || machine.Kind == MachineKind.Miner && captured == Item.IronOre); }
+                foreach (Item item in Enum.GetValues(typeof(Item))) if (item != Item.None) { Item captured = item; Slot(output, captured, true, () => machine.Output[captured] > 0 || captured == machine.RecipeItem || machine.Kind == Item.Miner && captured == Item.Ore); }
             }
 
             // The fluid row is built only for machines that have fluid capacity.
@@ -173,12 +173,12 @@ namespace FactoryPrototype
                 fluidRow.gameObject.AddComponent<LayoutElement>().preferredHeight = 92;
                 // For machines other than pumps and oilfields, the row background is made
                 // raycastable so that its hint can receive the pointer.
-                if (machine.Kind != MachineKind.Pump && machine.Kind != MachineKind.Oilfield)
+                if (machine.Kind != Item.Pipe && machine.Kind != Item.UndergroundPipe)
                 {
                     fluidRow.GetComponent<Image>().raycastTarget = true;
                     fluidRow.gameObject.AddComponent<HudHint>().Initialize(ui, canvas, "Read-only fluid", "Connect a pipe and use Discard network to clear attached fluid buffers.");
                 }
-                if (machine.Kind == MachineKind.Refinery)
+                if (machine.Kind == Item.Refinery)
                 {
                     // The oil readout is 196 px wide. A 1 px divider sits at x 204, and the fuel
                     // readout starts at x 216 and is 192 px wide.
@@ -186,7 +186,7 @@ namespace FactoryPrototype
                     ui.Box(fluidRow, "Fluid divider", Vector2.up, Vector2.up, new Vector2(204, 0), new Vector2(1, 84), HudWidgets.Muted * .6f);
                     FluidReadout(fluidRow, "Fuel output", Liquid.Fuel, machine.Product, new Vector2(216f, 0), 192);
                 }
-                else FluidReadout(fluidRow, machine.Kind == MachineKind.OilWell ? "Oil" : "Fluid", Liquid.Oil, machine.Fluid, Vector2.zero, 408f);
+                else FluidReadout(fluidRow, machine.Kind == Item.Extractor ? "Oil" : "Fluid", Liquid.Oil, machine.Fluid, Vector2.zero, 408f);
             }
 
             // The progress bar is built only when the machine has a cycle length; the fill starts
@@ -216,7 +216,7 @@ namespace FactoryPrototype
             ui.Label(panel, "Equipment packs", 16, new Vector2(0, -31), new Vector2(280f, 24));
             var equipment = Grid(panel, "Equipment pack slot", 1, 76);
             equipment.anchoredPosition = new Vector2(0, -58f);
-            Slot(equipment, Item.EquipmentPack, false, null, false);
+            Slot(equipment, Item.Pack, false, null, false);
             ui.Label(panel, "Pack limit", 16, new Vector2(0f, -148f), new Vector2(84f, 24f));
             packLimit = ui.Search(panel, new Vector2(88f, -144f), new Vector2(138f, 34f), value =>
             {
@@ -243,7 +243,7 @@ namespace FactoryPrototype
             ui.Box(panel, "Loadout divider", Vector2.up, Vector2.up, new Vector2(286, -32), new Vector2(1, 278f), HudWidgets.Muted * .5f);
             var salvage = Grid(panel, "Returned Salvage", 1, 96);
             salvage.anchoredPosition = new Vector2(302, -58);
-            Slot(salvage, Item.ScrapParts, true, null, false);
+            Slot(salvage, Item.Salvage, true, null, false);
 
             upgradeState = ui.Label(panel, "", 16, new Vector2(0, -214f), new Vector2(280, 28f), HudWidgets.Muted);
             var upgrade = Grid(panel, "Drill upgrade slot", 1, 64);
@@ -298,7 +298,7 @@ namespace FactoryPrototype
         /// Miners and refineries take their cycle length from the configuration. Other machines use
         /// their recipe's seconds, or 0 when they have no recipe.
         /// </summary>
-        public static float CycleSeconds(Machine m) => m.Kind == MachineKind.Miner ? m.Config.Buildings.Miner.Mining.Seconds : m.Kind == MachineKind.Refinery ? m.Config.RecipeSettings.Refining.Seconds : m.Recipe?.Seconds ?? 0;
+        public static float CycleSeconds(Machine m) => m.Kind == Item.Miner ? m.Config.Buildings.Miner.Mining.Seconds : m.Kind == Item.Refinery ? m.Config.RecipeSettings.Refining.Seconds : m.Recipe?.Seconds ?? 0;
         /// <summary>
         /// Returns 0 when there is no cycle, which avoids dividing by zero, and otherwise clamps to
         /// 0..1. For example, 1.5 s of progress on a 3 s cycle gives 0.5.
@@ -315,7 +315,7 @@ namespace FactoryPrototype
             {
                 // The pad counts as launching only during the departure phase, and only when this
                 // machine is the one departing.
-                var launching = game.Session.Travel == TravelPhase.Departure && game.Session.Departure == machine;
+                var launching = game.Session.Travel == TravelPhase.Pressed && game.Session.Departure == machine;
                 // The button is enabled only when input is not locked and the session reports no
                 // reason that blocks the launch.
                 launch.interactable = !game.InputLocked && game.Session.LaunchReason(machine) == null;

@@ -139,9 +139,9 @@ namespace FactoryPrototype
                 Item.Inserter => "BuildingInserter",
                 Item.Splitter => "BuildingSplitter",
                 Item.Chest => "BuildingChest",
-                Item.WarehouseStorage => "BuildingDepot",
+                Item.Hub => "BuildingDepot",
                 Item.Belt => "BuildingBelt",
-                Item.UndergroundBelt => "BuildingUndergroundBelt",
+                Item.Underground => "BuildingUndergroundBelt",
                 Item.UndergroundPipe => "BuildingUndergroundPipe",
                 Item.Pipe => $"BuildingPipe0",
                 Item.Tank => $"BuildingTank0",
@@ -225,7 +225,7 @@ namespace FactoryPrototype
             // Buildings are drawn from their own sprites, so they report success with no atlas.
             if (Catalog.IsBuilding(item)) { atlas = null; cell = 0; return true; }
             // Only PipelineShaft has an atlas cell; every other item gets -1 and fails.
-            atlas = "FactorySupport"; cell = item == Item.PipelineShaft ? 4 : -1;
+            atlas = "FactorySupport"; cell = item == Item.Ore ? 4 : -1;
             return cell >= 0;
         }
 

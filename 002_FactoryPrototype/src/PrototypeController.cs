@@ -40,7 +40,7 @@ namespace FactoryPrototype
         public Item Placing;
         /// <summary>
         /// Quarter turns in the range 0 to 3, kept there by the modulo in RotateTarget. Choose
-        /// forces it to 0 for Item.Command.
+        /// forces it to 0 for Item.Pipe.
         /// </summary>
         public int Rotation;
         /// <summary>
@@ -118,15 +118,15 @@ namespace FactoryPrototype
         /// affect other kinds.
         /// </summary>
         public Machine PlacementPreview => PlacementItem != Item.None
-            ? Session.Factory.Underground.Preview(PlacementItem, PlacementOrigin, Rotation, PlacementItem == Item.UndergroundConduit ? UndergroundRoleOverride : null)
+            ? Session.Factory.Underground.Preview(PlacementItem, PlacementOrigin, Rotation, PlacementItem == Item.Underground ? UndergroundRoleOverride : null)
             : null;
         /// <summary>
         /// Checked against the cursor stack when one is held, else against the factory. DrawWorld
         /// treats a null result as valid and only then draws pipe joins for the preview.
         /// </summary>
         public string PlacementError => Session.Cursor.Count > 0
-            ? Session.Cursor.PlacementError(PlacementOrigin, Rotation, PlacementItem == Item.UndergroundConduit ? UndergroundRoleOverride : null)
-            : Session.Factory.PlacementError(PlacementItem, PlacementOrigin, Rotation, null, PlacementItem == Item.UndergroundConduit ? UndergroundRoleOverride : null);
+            ? Session.Cursor.PlacementError(PlacementOrigin, Rotation, PlacementItem == Item.Underground ? UndergroundRoleOverride : null)
+            : Session.Factory.PlacementError(PlacementItem, PlacementOrigin, Rotation, null, PlacementItem == Item.Underground ? UndergroundRoleOverride : null);
         public Camera ViewCamera { get; private set; }
         public Vector2Int Cursor { get; private set; }
         public Machine Hovered { get; private set; }
@@ -322,7 +322,7 @@ namespace FactoryPrototype
             Hud.HideInventory();
             Placing = item;
             // Command is always placed unrotated; RotateTarget also refuses to rotate it.
-            if (item == Item.Command)
+            if (item == Item.Pipe)
                 Rotation = 0;
             UndergroundRoleOverride = null;
             previousPlacement = item;
@@ -356,8 +356,8 @@ namespace FactoryPrototype
             }
             // Oil takes precedence over iron. Iron counts only while its remaining amount is above
             // zero.
-            Item resource = factory.OilAt(cell) != null ? Item.Oil
-                          : (factory.Iron.TryGetValue(cell, out int amount) && amount > 0 ? Item.Iron : Item.None);
+            Item resource = factory.OilAt(cell) != null ? Item.Extractor
+                          : (factory.Iron.TryGetValue(cell, out int amount) && amount > 0 ? Item.Miner : Item.None);
             if (resource == Item.None)
                 return;
             Choose(resource);
@@ -588,7 +588,7 @@ namespace FactoryPrototype
             // at sequence time 8.35 s the fraction is (8.35 − 7.7) / 1.3 = 0.5 before easing by
             // ShipTravel.Smooth. Position then moves from above the origin to the ship or the
             // saved factory camera, and zoom moves from 4.45 to the target zoom.
-            if (Session.Travelling && Session.Travel != TravelPhase.Ascending && travel && travel.isActiveAndEnabled)
+            if (Session.Travelling && Session.Travel != TravelPhase.Pressed && travel && travel.isActiveAndEnabled)
             {
                 float t = ShipTravel.Smooth((travel.SequenceTime - TravelCameraStart) / TravelCameraDuration);
                 Vector3 start = new Vector3(travel.Origin.x, travel.Origin.y + ShipHover, -10);
@@ -807,7 +807,7 @@ namespace FactoryPrototype
                     Cursor = Vector2Int.FloorToInt(ViewCamera.ScreenToWorldPoint(mouse.position.ReadValue()));
                     if (keyboard.homeKey.wasPressedThisFrame) Focus(Session.Factory.HubPosition ?? Vector2Int.zero);
                     if (keyboard.rKey.wasPressedThisFrame) RotateTarget(mouse);
-                    if (keyboard.xKey.wasPressedThisFrame && PlacementItem == Item.UndergroundConduit)
+                    if (keyboard.xKey.wasPressedThisFrame && PlacementItem == Item.Underground)
                         UndergroundRoleOverride = !PlacementPreview.UndergroundExit;
                     if (keyboard.deleteKey.wasPressedThisFrame) RemoveSelected();
                 }
@@ -835,7 +835,7 @@ namespace FactoryPrototype
             int direction = ShiftHeld ? -1 : 1;
             if (PlacementItem != Item.None)
             {
-                if (PlacementItem != Item.Command) Rotation = (Rotation + direction + 4) % 4;
+                if (PlacementItem != Item.Pipe) Rotation = (Rotation + direction + 4) % 4;
                 return;
             }
             if (Session.Cursor.Count > 0)
@@ -953,8 +953,8 @@ namespace FactoryPrototype
                     if (PlacementItem != Item.None)
                     {
                         Machine placed = Session.Cursor.Count > 0
-                            ? Session.Cursor.Place(PlacementOrigin, Rotation, out string placementError, PlacementItem == Item.UndergroundConduit ? UndergroundRoleOverride : null)
-                            : Session.Factory.Place(Placing, PlacementOrigin, Rotation, out placementError, null, PlacementItem == Item.UndergroundConduit ? UndergroundRoleOverride : null);
+                            ? Session.Cursor.Place(PlacementOrigin, Rotation, out string placementError, PlacementItem == Item.Underground ? UndergroundRoleOverride : null)
+                            : Session.Factory.Place(Placing, PlacementOrigin, Rotation, out placementError, null, PlacementItem == Item.Underground ? UndergroundRoleOverride : null);
                         if (placed != null) Session.Message = Catalog.Name(placed.Kind) + " placed. Q clears the cursor.";
                         else Session.Message = placementError;
                     }

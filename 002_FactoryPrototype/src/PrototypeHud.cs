@@ -381,7 +381,7 @@ public sealed class PrototypeHud : MonoBehaviour
         // camera targets. Starter iron aims at the centre of its area (origin plus half size),
         // starter oil at the centre of the extractor footprint on the first well, Depot at the hub
         // or (0,0), and the newest revealed resource at its tile centre (+0.5).
-        for (int i = 0; i < topics.Length; i++) { int index = i; ui.Button(box, topics[i], new(0, -i * 46), new(162, 38), () => { if (index < pages.Length) article.text = pages[index]; else { var places = Open("factory locations"); void Row(string label, Vector2 point) => ui.Row(places, label, () => { CloseModal(); game.Focus(point); }, 36); Row("Starter iron", new Vector2(Config.FactoryStart.Iron.Origin.X + Config.FactoryStart.Iron.Size.Width / 2f, Config.FactoryStart.Iron.Origin.Y + Config.FactoryStart.Iron.Size.Height / 2f)); Row("Starter oil", new Vector2(Config.FactoryStart.Oil.Origins[0].X + Config.Size(Item.OilExtractor, 0).x / 2f, Config.FactoryStart.Oil.Origins[0].Y + Config.Size(Item.OilExtractor, 0).y / 2f)); Row("Depot [Home]", game.Session.Factory.HubPosition ?? Vector2Int.zero); var newest = game.Session.Reveals.LastOrDefault(r => r.ResourceLocation(game.Session.Factory).HasValue); if (newest != null) Row("Newest discovery", (Vector2)newest.ResourceLocation(game.Session.Factory)!.Value + Vector2.one * .5f); } }, false); }
+        for (int i = 0; i < topics.Length; i++) { int index = i; ui.Button(box, topics[i], new(0, -i * 46), new(162, 38), () => { if (index < pages.Length) article.text = pages[index]; else { var places = Open("factory locations"); void Row(string label, Vector2 point) => ui.Row(places, label, () => { CloseModal(); game.Focus(point); }, 36); Row("Starter iron", new Vector2(Config.FactoryStart.Iron.Origin.X + Config.FactoryStart.Iron.Size.Width / 2f, Config.FactoryStart.Iron.Origin.Y + Config.FactoryStart.Iron.Size.Height / 2f)); Row("Starter oil", new Vector2(Config.FactoryStart.Oil.Origins[0].X + Config.Size(Item.Extractor, 0).x / 2f, Config.FactoryStart.Oil.Origins[0].Y + Config.Size(Item.Extractor, 0).y / 2f)); Row("Depot [Home]", game.Session.Factory.HubPosition ?? Vector2Int.zero); var newest = game.Session.Reveals.LastOrDefault(r => r.ResourceLocation(game.Session.Factory).HasValue); if (newest != null) Row("Newest discovery", (Vector2)newest.ResourceLocation(game.Session.Factory)!.Value + Vector2.one * .5f); } }, false); }
         article.text = pages[0];
     }
     /// <summary>
@@ -393,7 +393,7 @@ public sealed class PrototypeHud : MonoBehaviour
         var box = Open("choose recipe", false);
         var grid = box.gameObject.AddComponent<GridLayoutGroup>(); grid.cellSize = new(78, 78); grid.spacing = new(8, 8); grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount; grid.constraintCount = 7;
         // Recipes that output Iron Plate are never offered to the Assembler.
-        foreach (var recipe in game.Session.Config.Recipes.Values.Where(r => r.Output != Item.IronPlate))
+        foreach (var recipe in game.Session.Config.Recipes.Values.Where(r => r.Output != Item.Plate))
         {
             var current = recipe; var choice = ui.IconButton(box, "Choose recipe: " + Catalog.Name(current.Output), "", Vector2.zero, () =>
             {
@@ -609,7 +609,7 @@ public sealed class PrototypeHud : MonoBehaviour
         sessionMenu.Refresh(); RefreshDiscardSelection();
         // The factory panels stay hidden during travel except in the Away phase. The inventory
         // shows when requested, or when a factory building is selected outside an expedition.
-        bool factoryVisible = !session.Travelling || session.Travel == TravelPhase.Away; storage.gameObject.SetActive(factoryVisible && (inventoryRequested || (exp == null && machine != null)));
+        bool factoryVisible = !session.Travelling || session.Travel == TravelPhase.Pressed; storage.gameObject.SetActive(factoryVisible && (inventoryRequested || (exp == null && machine != null)));
         tray.gameObject.SetActive(exp == null && trayOpen); queue.gameObject.SetActive(exp == null);
         inspector.gameObject.SetActive(factoryVisible && exp == null && (machine != null || game.SelectedResource != null || game.PlacementItem != 0));
         expeditionHud.Refresh();
@@ -661,7 +661,7 @@ public sealed class PrototypeHud : MonoBehaviour
         // The placement preview shows the held count if items are held, else global stock.
         // Underground endpoints add their role, and only the belt offers the [X] override note.
         // The last line shows PlacementError, or Ready to place when there is none.
-        if (machine == null && game.PlacementItem != 0) { title.text = Catalog.Name(game.PlacementItem); var well = factory.WellFor(new(game.Session.Config, -1, game.PlacementItem, game.PlacementOrigin, game.Rotation)); detail.text = $"Available ×{(session.Cursor.Count > 0 ? session.Cursor.Count : factory.Global[game.PlacementItem])}\nBuild size {game.Session.Config.Size(game.PlacementItem, game.Rotation)}\nFacing {Catalog.Direction(game.Rotation)} [R / Shift+R]\n{(UndergroundConnections.IsEndpoint(game.PlacementItem) ? (game.PlacementPreview.UndergroundExit ? "EXIT" : "ENTRANCE") + (game.PlacementItem == Item.UndergroundBelt ? (game.UndergroundRoleOverride.HasValue ? " · override [X]" : " · automatic [X]") : " · automatic") + "\n" : "")}{(well == null ? "" : $"Well {well.Position} · {well.Rate:0.00#} oil/s\n")}\n{game.PlacementError ?? "Ready to place"}";
+        if (machine == null && game.PlacementItem != 0) { title.text = Catalog.Name(game.PlacementItem); var well = factory.WellFor(new(game.Session.Config, -1, game.PlacementItem, game.PlacementOrigin, game.Rotation)); detail.text = $"Available ×{(session.Cursor.Count > 0 ? session.Cursor.Count : factory.Global[game.PlacementItem])}\nBuild size {game.Session.Config.Size(game.PlacementItem, game.Rotation)}\nFacing {Catalog.Direction(game.Rotation)} [R / Shift+R]\n{(UndergroundConnections.IsEndpoint(game.PlacementItem) ? (game.PlacementPreview.UndergroundExit ? "EXIT" : "ENTRANCE") + (game.PlacementItem == Item.Underground ? (game.UndergroundRoleOverride.HasValue ? " · override [X]" : " · automatic [X]") : " · automatic") + "\n" : "")}{(well == null ? "" : $"Well {well.Position} · {well.Rate:0.00#} oil/s\n")}\n{game.PlacementError ?? "Ready to place"}";
             // The paragraph is measured at 278 units wide plus 8 padding, so Layout can size the
             // inspector to the wrapped text.
             detail.GetComponent<LayoutElement>().preferredHeight = detail.GetPreferredValues(detail.text, 278, 0).y + 8; return; }
@@ -670,11 +670,11 @@ public sealed class PrototypeHud : MonoBehaviour
         // Refineries show no detail line; conduits show their fluid network size.
         if (machine.Kind == Item.Refinery) detail.text = "";
         else if (Catalog.IsConduit(machine.Kind)) detail.text = $"Connected segments {factory.Fluids.Network(machine).Count}";
-        else detail.text = machine.Kind == Item.OilExtractor ? $"Pump speed   {(factory.WellFor(machine)?.Rate * Config.Buildings.Extractor.Extraction.Speed):0.###} oil/s\n{machine.State}"
+        else detail.text = machine.Kind == Item.Extractor ? $"Pump speed   {(factory.WellFor(machine)?.Rate * Config.Buildings.Extractor.Extraction.Speed):0.###} oil/s\n{machine.State}"
             : machine.Kind == Item.Generator ? $"{machine.State} · {Config.Power.GeneratorKw:0.##} kW maximum"
             : machine.Kind == Item.LaunchDepot ? machine.State
-            : machine.Kind == Item.GlobalStorage ? "Global inventory"
-            : machine.Kind == Item.MapScanner ? ""
+            : machine.Kind == Item.Hub ? "Global inventory"
+            : machine.Kind == Item.Chest ? ""
             : machine.Kind == Item.Assembler && machine.Recipe == null || machine.State == "Working" ? ""
             : machine.State;
         // Re-measured after every text change so the paragraph height and Layout's inspector

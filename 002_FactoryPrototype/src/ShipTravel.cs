@@ -48,7 +48,7 @@ namespace FactoryPrototype
             // timeline; for example, elapsed 1.0 in Arrived reads as 6.05.
             get
             {
-                return session == null || session.Travel != TravelPhase.Arrived
+                return session == null || session.Travel != TravelPhase.Landing
                     ? elapsed
                     : elapsed + SceneSwitchSeconds;
             }
@@ -60,7 +60,7 @@ namespace FactoryPrototype
                 // Returns the departure point when exactly one of Returning and the Landing phase
                 // holds. An outbound trip rises from Departure during Landing and comes down at
                 // the expedition ship in Arrived; a returning trip does the reverse.
-                return session.Returning != (session.Travel == TravelPhase.Landing)
+                return session.Returning != (session.Travel == TravelPhase.Takeoff)
                     ? (session.Departure?.Center ?? Vector2.zero)
                     : session.Expedition.Ship + Vector2.up * 0.3f;
             }
@@ -107,18 +107,18 @@ namespace FactoryPrototype
             // The checks run in order within one call, so a large dt can cross several marks.
             // Subtracting keeps the leftover time: elapsed 2.3 in Takeoff becomes 0.3 after
             // BeginTakeoff.
-            if (session.Travel == TravelPhase.Takeoff && elapsed >= PressedSeconds)
+            if (session.Travel == TravelPhase.Pressed && elapsed >= PressedSeconds)
             {
                 elapsed -= PressedSeconds;
                 session.BeginTakeoff();
             }
-            if (session.Travel == TravelPhase.Landing && elapsed >= SceneSwitchSeconds)
+            if (session.Travel == TravelPhase.Takeoff && elapsed >= SceneSwitchSeconds)
             {
                 elapsed -= SceneSwitchSeconds;
                 session.BeginLanding();
             }
             // 3.95 seconds in Arrived brings the sequence clock to 9.
-            if (session.Travel == TravelPhase.Arrived && elapsed >= SequenceSeconds - SceneSwitchSeconds)
+            if (session.Travel == TravelPhase.Landing && elapsed >= SequenceSeconds - SceneSwitchSeconds)
             {
                 session.FinishArrival();
                 Clear();
@@ -161,7 +161,7 @@ namespace FactoryPrototype
         {
             Begin();
             // Nothing is shown during Takeoff, the delay before ignition.
-            if (session == null || !session.Travelling || session.Travel == TravelPhase.Takeoff)
+            if (session == null || !session.Travelling || session.Travel == TravelPhase.Pressed)
             {
                 if (rocket) { rocket.enabled = false; }
                 effects.Clear();

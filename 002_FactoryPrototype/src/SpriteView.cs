@@ -184,7 +184,7 @@ namespace FactoryPrototype
                     Quad(resources, p + Vector2.one * .5f, Vector2.one * (.86f + variation * .18f), 4, 3, 2,
                          Color.Lerp(new Color(.59f, .67f, .72f), Color.white, variation), Mathf.Abs(p.x + p.y) % 4);
                 }
-                var size = (Vector2)session.Config.Size(Item.OilWell);
+                var size = (Vector2)session.Config.Size(Item.Extractor);
                 foreach (var well in session.Factory.Wells) Quad(oilField, well.Position + size * .5f, size, 0, 1, 1, Color.white);
 
                 foreach (var b in session.Factory.Machines)
@@ -195,10 +195,10 @@ namespace FactoryPrototype
                     Color tint = PaintedArt.Warning(b) ? new Color(.88f, .72f, .66f) :
                         PaintedArt.Working(b) ? Color.white : new Color(.8f, .85f, .88f);
                     // Belts and CrushedVertex ignore the status tint.
-                    if (b.Kind == Item.CrushedVertex || Catalog.IsBelt(b.Kind)) tint = Color.white;
+                    if (b.Kind == Item.Pipe || Catalog.IsBelt(b.Kind)) tint = Color.white;
                     // The capsule sprite sits in the factory unless a trip is using it, and it
                     // reappears while returning.
-                    if (b.Kind == Item.Capsule && (!b.TripInUse || session.Travel == TravelPhase.Returning))
+                    if (b.Kind == Item.LaunchDepot && (!b.TripInUse || session.Travel == TravelPhase.Pressed))
                         Quad(expedition, b.Center, new Vector2(4.2f, 3.2f), 1, 2, 2, Color.white);
                     DrawBuilding(b, session.Factory, preview, tint);
                 }
@@ -219,17 +219,17 @@ namespace FactoryPrototype
                 for (int x = Mathf.Max(0, Mathf.FloorToInt(low.x)); x < Mathf.Min(explored.Width, Mathf.CeilToInt(high.x)); x++)
                     for (int y = Mathf.Max(0, Mathf.FloorToInt(low.y)); y < Mathf.Min(explored.Height, Mathf.CeilToInt(high.y)); y++)
                     {
-                        if (!explored.Seen[x, y] || explored.Tiles[x, y] == Terrain.Ground) continue;
+                        if (!explored.Seen[x, y] || explored.Tiles[x, y] == Terrain.Empty) continue;
                         var tile = explored.Tiles[x, y];
-                        var color = tile == Terrain.Bedrock ? new Color(.75f, .78f, .81f) : new Color(.66f, .68f, .71f);
+                        var color = tile == Terrain.Boundary ? new Color(.75f, .78f, .81f) : new Color(.66f, .68f, .71f);
                         if (tile == Terrain.Salvage) color = new Color(.86f, .9f, .94f);
                         if (explored.HitFlash > 0 && explored.LastHit == new Vector2Int(x, y)) color = new Color(1f, .7f, .4f);
                         // Terrain without its own texture uses cell 2 of the 2-by-2 expedition
                         // sheet.
-                        var terrainBatch = tile == Terrain.Bedrock ? bedrock : tile == Terrain.Oil ? oil : tile == Terrain.Iron ? iron : tile == Terrain.Salvage ? salvage : expedition;
+                        var terrainBatch = tile == Terrain.Boundary ? bedrock : tile == Terrain.OilFind ? oil : tile == Terrain.IronFind ? iron : tile == Terrain.Salvage ? salvage : expedition;
                         Quad(terrainBatch, new Vector2(x + .5f, y + .5f), Vector2.one, ReferenceEquals(terrainBatch, expedition) ? 2 : 0,
                              ReferenceEquals(terrainBatch, expedition) ? 2 : 1, ReferenceEquals(terrainBatch, expedition) ? 2 : 1, color,
-                             tile == Terrain.Bedrock ? 0 : (x * 3 + y) % 4);
+                             tile == Terrain.Boundary ? 0 : (x * 3 + y) % 4);
                     }
                 if (!session.Travelling)
                 {

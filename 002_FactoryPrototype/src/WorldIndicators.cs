@@ -34,7 +34,7 @@ namespace FactoryPrototype
                 Transport(m, (float)session.Factory.Elapsed);
                 // Only painted machines get a status light, except belts, tunnel ends and
                 // splitters.
-                if (PaintedArt.TryGet(m.Kind, out _, out _) && !(Catalog.IsBelt(m.Kind) || m.Kind == Item.ConveyorTunnelEntrance || m.Kind == Item.ConveyorTunnelExit || m.Kind == Item.Splitter))
+                if (PaintedArt.TryGet(m.Kind, out _, out _) && !(Catalog.IsBelt(m.Kind) || m.Kind == Item.Underground || m.Kind == Item.UndergroundPipe || m.Kind == Item.Splitter))
                 {
                     // The light sits near the top-left of the footprint. Warning wins over
                     // working: amber, else cyan, else steel.
@@ -52,7 +52,7 @@ namespace FactoryPrototype
             if (discard != null) foreach (var machine in discard.Machines)
             {
                 var color = new Color(0.2f, 0.7f, 1f);
-                if (machine.Kind == Item.Pump)
+                if (machine.Kind == Item.Refinery)
                 {
                     // false checks the input fluid, true checks the product, each at its matching
                     // Port.
@@ -87,10 +87,10 @@ namespace FactoryPrototype
                     Tunnel(preview, session.Factory.Underground.Partner(preview, session.Factory.Machines.Concat(new[] { preview })));
                     // lateral is the surface direction turned a quarter turn counterclockwise,
                     // giving the crossbar behind the centre.
-                    var direction = (Vector2)UndergroundConnections.SurfaceDirection(preview), lateral = new Vector2(-direction.y, direction.x);
+                    Vector2 direction = (Vector2)UndergroundConnections.SurfaceDirection(preview), lateral = new Vector2(-direction.y, direction.x);
                     // The crossbar is gold for a pipe tunnel and blue for a conveyor tunnel,
                     // matching the colours Tunnel uses.
-                    Line(preview.Center - direction * 0.25f - lateral * 0.32f, preview.Center - direction * 0.25f + lateral * 0.32f, 0.22f, placing == Item.PipeTunnel ? new Color(1f, .78f, .08f) : new Color(.2f, .7f, 1f));
+                    Line(preview.Center - direction * 0.25f - lateral * 0.32f, preview.Center - direction * 0.25f + lateral * 0.32f, 0.22f, placing == Item.Underground ? new Color(1f, .78f, .08f) : new Color(.2f, .7f, 1f));
                     Line(preview.Center, preview.Center + direction * 0.48f, 0.1f, color);
                 }
             }
@@ -102,7 +102,7 @@ namespace FactoryPrototype
             if (!Catalog.IsBelt(machine.Kind)) return;
             // l is d turned clockwise, so the two strokes meet at p as a chevron pointing along
             // the belt.
-            var d = (Vector2)machine.Facing, l = new Vector2(d.y, -d.x);
+            Vector2 d = (Vector2)machine.Facing, l = new Vector2(d.y, -d.x);
             // Three chevrons per cell are spaced a third apart and scroll at 0.65 cycles per
             // second, wrapping within ±0.4 of the cell centre. At time 1 with i = 0, the phase is
             // 0.65, giving +0.12 along d.
@@ -137,7 +137,7 @@ namespace FactoryPrototype
             // Dashes 0.24 long, one every 0.42, run from 0.35 out to 0.25 short of the partner. At
             // distance 3, six dashes start at 0.35 through 2.45.
             var start = endpoint.Center; var delta = partner.Center - start; float distance = delta.magnitude; Vector2 direction = delta / distance;
-            Color color = endpoint.Kind == Item.PipeTunnel ? new Color(1, .78f, .08f) : new Color(.2f, .7f, 1);
+            Color color = endpoint.Kind == Item.Underground ? new Color(1, .78f, .08f) : new Color(.2f, .7f, 1);
             for (float d = .35f; d < distance - .25f; d += .42f) Line(start + direction * d, start + direction * Mathf.Min(d + .24f, distance - .25f), .055f, color);
         }
         void Corners(Vector2 position, Vector2 size)
@@ -161,15 +161,15 @@ namespace FactoryPrototype
         {
             // Pumps output steam and geyser vents output water. Pump input is water, while
             // condensers and compacted miners show their own fluid kind.
-            if (m.Kind == Item.GeyserVent || m.Kind == Item.Pump) Port(m, true, m.Kind == Item.Pump ? Liquid.Steam : Liquid.Water);
-            if (m.Kind == Item.Pump || m.Kind == Item.Condenser || m.Kind == Item.CompactedMiner) Port(m, false, m.Kind == Item.Pump ? Liquid.Water : m.Fluid.Kind);
+            if (m.Kind == Item.Extractor || m.Kind == Item.Refinery) Port(m, true, m.Kind == Item.Refinery ? Liquid.Fuel : Liquid.Oil);
+            if (m.Kind == Item.Refinery || m.Kind == Item.Generator || m.Kind == Item.LaunchDepot) Port(m, false, m.Kind == Item.Refinery ? Liquid.Oil : m.Fluid.Kind);
             if (m.Kind == Item.Miner)
             {
                 // Port(true) is moved to the tile centre and then half a tile back against Facing,
                 // so the arrow starts at the edge it leaves through.
                 var port = m.Port(true) + Vector2.one * .5f - (Vector2)m.Facing * .5f;
                 var side = new Vector2(-m.Facing.y, m.Facing.x);
-                Symbol(port + side * .42f, .6f, Item.IronOre);
+                Symbol(port + side * .42f, .6f, Item.Ore);
                 Arrow(port, m.Facing, .23f, WorldView.Cyan);
             }
             else if (Catalog.IsBelt(m.Kind) || m.Kind == Item.Splitter)
@@ -181,11 +181,11 @@ namespace FactoryPrototype
             {
                 // The recipe product comes first, a compacted miner shows iron plate, and
                 // otherwise the first output item is used.
-                var item = m.Recipe != null ? m.RecipeItem : m.Kind == Item.CompactedMiner ? Item.IronPlate : m.Output.First;
+                var item = m.Recipe != null ? m.RecipeItem : m.Kind == Item.LaunchDepot ? Item.Salvage : m.Output.First;
                 // A machine with nothing to show draws no marker, except a processed miner, which
                 // shows its own icon.
-                if (item == Item.None && m.Kind != Item.ProcessedMiner) return;
-                if (item == Item.None) item = Item.ProcessedMiner;
+                if (item == Item.None && m.Kind != Item.Chest) return;
+                if (item == Item.None) item = Item.Chest;
                 Symbol(m.Center, .7f, item); Outline(m.Center - Vector2.one * .43f, Vector2.one * .86f, WorldView.Steel, .045f);
             }
         }
@@ -196,10 +196,10 @@ namespace FactoryPrototype
             Vector2 forward = (Vector2)m.Facing, outside = (Vector2)m.Port(output) + Vector2.one * .5f - forward * (output ? .5f : -.5f), side = new Vector2(-forward.y, forward.x);
             // The outline is amber for a steam output, magenta for other outputs, and cyan for
             // inputs. Output arrows are longer and always cyan.
-            Color color = output ? liquid == Liquid.Steam ? WorldView.Amber : WorldView.Magenta : WorldView.Cyan;
+            Color color = output ? liquid == Liquid.Fuel ? WorldView.Amber : WorldView.Magenta : WorldView.Cyan;
             Outline(outside - Vector2.one * .17f, Vector2.one * .34f, color, .04f); Arrow(outside, forward, output ? .23f : .16f, output ? WorldView.Cyan : color);
             // Liquid.None shows both water and steam, one on each side.
-            if (liquid == Liquid.None) { FluidSymbol(outside + side * .48f, .5f, Liquid.Water); FluidSymbol(outside - side * .48f, .5f, Liquid.Steam); }
+            if (liquid == Liquid.None) { FluidSymbol(outside + side * .48f, .5f, Liquid.Oil); FluidSymbol(outside - side * .48f, .5f, Liquid.Fuel); }
             else FluidSymbol(outside + side * .48f, .55f, liquid);
         }
 
@@ -210,12 +210,12 @@ namespace FactoryPrototype
             Vector3 min = camera.ViewportToWorldPoint(Vector3.zero), max = camera.ViewportToWorldPoint(Vector3.one);
             for (int x = Mathf.Max(e.Config.World.Map.Boundary, Mathf.FloorToInt(min.x)); x < Mathf.Min(e.Width - e.Config.World.Map.Boundary, Mathf.CeilToInt(max.x)); x++) for (int y = Mathf.Max(e.Config.World.Map.Boundary, Mathf.FloorToInt(min.y)); y < Mathf.Min(e.Height - e.Config.World.Map.Boundary, Mathf.CeilToInt(max.y)); y++)
             {
-                if (!e.Seen[x, y] || e.Tiles[x, y] == Terrain.Open) continue;
+                if (!e.Seen[x, y] || e.Tiles[x, y] == Terrain.Empty) continue;
                 var origin = new Vector2(x, y); var center = origin + Vector2.one * .5f;
-                if (e.Tiles[x, y] == Terrain.CopperNode || e.Tiles[x, y] == Terrain.ExoticNode)
+                if (e.Tiles[x, y] == Terrain.IronFind || e.Tiles[x, y] == Terrain.OilFind)
                 {
                     // Exotic nodes pass 8 as Disc's last argument and copper nodes pass 4.
-                    var color = e.Tiles[x, y] == Terrain.ExoticNode ? WorldView.Magenta : WorldView.Cyan; Outline(origin + Vector2.one * .27f, Vector2.one * .46f, color, .05f); Disc(center, .12f, color, e.Tiles[x, y] == Terrain.ExoticNode ? 8 : 4);
+                    var color = e.Tiles[x, y] == Terrain.OilFind ? WorldView.Magenta : WorldView.Cyan; Outline(origin + Vector2.one * .27f, Vector2.one * .46f, color, .05f); Disc(center, .12f, color, e.Tiles[x, y] == Terrain.OilFind ? 8 : 4);
                 }
                 // damage is the fraction of durability lost. One crack shows above zero, and a
                 // third stroke appears past half, so 30 of 100 left gives 0.7 and all three
@@ -227,7 +227,7 @@ namespace FactoryPrototype
             if (e.HitFlash > 0) { var impact = (Vector2)e.LastHit + Vector2.one * .5f; float t = 1 - e.HitFlash / .15f; for (int i = 0; i < 7; i++) { float angle = i * 2.399f + e.Hits; var d = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)); Line(impact + d * (.12f + t * .35f), impact + d * (.24f + t * .4f), .035f, WorldView.Amber); } }
             // Carried items get a tether from the expedition position. Item colour follows the
             // kind of node the item came from.
-            foreach (var item in e.Items) { if (item.Carried) Line(e.Position, item.Position, .025f, new Color(.22f, .85f, .88f, .55f)); var color = item.Kind == Terrain.IronNode ? WorldView.Ochre : item.Kind == Terrain.ExoticNode ? WorldView.Magenta : WorldView.Cyan; Outline(item.Position - Vector2.one * .18f, Vector2.one * .36f, color, .045f); }
+            foreach (var item in e.Items) { if (item.Carried) Line(e.Position, item.Position, .025f, new Color(.22f, .85f, .88f, .55f)); var color = item.Kind == Terrain.Salvage ? WorldView.Ochre : item.Kind == Terrain.OilFind ? WorldView.Magenta : WorldView.Cyan; Outline(item.Position - Vector2.one * .18f, Vector2.one * .36f, color, .045f); }
         }
 
     }

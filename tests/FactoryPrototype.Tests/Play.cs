@@ -1,0 +1,32 @@
+using System;
+using System.Linq;
+using FactoryPrototype.Player;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FactoryPrototype.Tests
+{
+    /// <summary>Starts the game as the player does and drives it with the player's commands.</summary>
+    public abstract class Play : IDisposable
+    {
+        protected readonly UnityPlayer Player;
+        protected PrototypeController Game => Player.Game;
+        protected GameSession Session => Game.Session;
+
+        protected Play()
+        {
+            Engine.Reset();
+            Player = new UnityPlayer();
+            Player.Frames(5);
+        }
+
+        /// <summary>Runs the commands in order and returns what the last one printed.</summary>
+        protected string Run(params string[] commands) => commands.Select(Player.Run).LastOrDefault();
+
+        protected string Screen => Player.ReadScreen();
+
+        public void Dispose() => Engine.Reset();
+    }
+}

@@ -23,7 +23,7 @@ namespace FactoryPrototype.Tests
         }
 
         /// <summary>Runs the commands in order and returns what the last one printed.</summary>
-        protected string Run(params string[] commands) => commands.Select(Player.Run).LastOrDefault();
+        protected string Run(params string[] commands) => commands.Select(Player.Run).ToList().LastOrDefault();
 
         protected string Screen => Player.ReadScreen();
 

@@ -60,6 +60,7 @@ namespace TMPro
         public UnityEvent<string> onValueChanged { get; set; } = new UnityEvent<string>();
         public UnityEvent<string> onEndEdit { get; set; } = new UnityEvent<string>();
         public bool isFocused { get; private set; }
+        bool allSelected;
         public string text { get => m_Text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
 
@@ -85,6 +86,9 @@ namespace TMPro
         {
             if (!isFocused) return;
             if (c == '\n' || c == '\r') { Deactivate(); return; }
+            // Focusing selects all the text (Unity's onFocusSelectAll), so the first key replaces it.
+            bool replace = allSelected && m_Text.Length > 0; allSelected = false;
+            if (replace) { m_Text = ""; if (c == '\b') { UpdateLabel(); onValueChanged.Invoke(text); return; } }
             if (c == '\b') { if (m_Text.Length > 0) { m_Text = m_Text.Substring(0, m_Text.Length - 1); UpdateLabel(); onValueChanged.Invoke(text); } return; }
             if (!Valid(m_Text, c)) return;
             m_Text += c;
@@ -92,7 +96,10 @@ namespace TMPro
             onValueChanged.Invoke(text);
         }
 
-        void Activate() { if (textComponent && textComponent.font && IsActive() && IsInteractable()) isFocused = true; }
+        void Activate() { if (!isFocused && textComponent && textComponent.font && IsActive() && IsInteractable()) isFocused = allSelected = true; }
+
+        // The Enter key ends editing, as the keyboard's Enter does in Unity.
+        void Update() { if (isFocused && UnityEngine.InputSystem.Keyboard.current.enterKey.wasPressedThisFrame) Deactivate(); }
 
         void Deactivate()
         {

@@ -2,7 +2,7 @@
  * Draws the expedition HUD's small flat icons as UI geometry: a bolt for drill power, a canister
  * for fuel, a diamond for iron and a drop for oil, each filled as triangle fans placed in fractions
  * of the pixel-adjusted rect. Create places a new symbol at a top-left-relative position inside a
- * parent and colours it by kind.
+ * parent.
  */
 using UnityEngine;
 using UnityEngine.UI;
@@ -32,8 +32,6 @@ public sealed class ExpeditionSymbol:MaskableGraphic {
         rect.anchoredPosition = position; rect.sizeDelta = size;
         var symbol = symbolObject.GetComponent<ExpeditionSymbol>();
         symbol.kind = kind;
-        // Fuel, iron and oil take the colours the world view gives them; power stays white.
-        symbol.color = kind == Kind.Fuel ? WorldView.Amber : kind == Kind.Iron ? WorldView.Cyan : kind == Kind.Oil ? WorldView.Magenta : Color.white;
         symbol.raycastTarget = false;
         return symbol;
     }

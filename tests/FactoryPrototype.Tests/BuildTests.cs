@@ -5,14 +5,6 @@ namespace FactoryPrototype.Tests
 {
     public sealed class BuildTests : Play
     {
-        /// <summary>Runs the commands, then lets the HUD rewrite its throttled texts before reading the screen.</summary>
-        string Look(params string[] commands)
-        {
-            Run(commands);
-            Run("frames 6");
-            return Screen;
-        }
-
         Machine[] Placed(Item kind) => Session.Factory.Machines.Where(m => m.Kind == kind).ToArray();
 
         [Fact]

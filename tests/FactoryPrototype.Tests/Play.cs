@@ -27,6 +27,14 @@ namespace FactoryPrototype.Tests
 
         protected string Screen => Player.ReadScreen();
 
+        /// <summary>Runs the commands, then lets the HUD's ten-a-second text refresh catch up and reads the screen.</summary>
+        protected string Look(params string[] commands)
+        {
+            Run(commands);
+            Run("frames 6");
+            return Screen;
+        }
+
         public void Dispose() => Engine.Reset();
     }
 }

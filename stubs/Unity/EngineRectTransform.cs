@@ -52,7 +52,7 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     /// A root overlay canvas spans the screen over its scale factor, so its world space is screen pixels.
     [RequireComponent(typeof(RectTransform))]
@@ -86,7 +86,7 @@ namespace UnityEngine
         }
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3 }
 
     /// Orthographic only: transform.position is the view centre, orthographicSize half the view height.
     public sealed class Camera : Behaviour

@@ -88,7 +88,7 @@ namespace FactoryPrototype
                     // lateral is the surface direction turned a quarter turn counterclockwise,
                     // giving the crossbar behind the centre.
                     Vector2 direction = (Vector2)UndergroundConnections.SurfaceDirection(preview), lateral = new Vector2(-direction.y, direction.x);
-                    // The crossbar is gold for a pipe tunnel and blue for a conveyor tunnel,
+                    // The crossbar is gold for a conveyor tunnel and blue for a pipe tunnel,
                     // matching the colours Tunnel uses.
                     Line(preview.Center - direction * 0.25f - lateral * 0.32f, preview.Center - direction * 0.25f + lateral * 0.32f, 0.22f, placing == Item.Underground ? new Color(1f, .78f, .08f) : new Color(.2f, .7f, 1f));
                     Line(preview.Center, preview.Center + direction * 0.48f, 0.1f, color);

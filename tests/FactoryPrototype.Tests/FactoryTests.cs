@@ -48,6 +48,8 @@ namespace FactoryPrototype.Tests
             Place("key digit7", 4.5f, 6.5f);
             Place("key digit7", 5.5f, 6.5f);
             Place("ui Activate shortcut 12", 5, 5.5f);
+            Run("wait 4"); // the splitter hands the ore to its two lanes in turn
+            Assert.Equal((2, 2), (Session.Factory.At(new Vector2Int(4, 6)).Output[Item.Ore], Session.Factory.At(new Vector2Int(5, 6)).Output[Item.Ore]));
             foreach (var y in new[] { 7.5f, 10.5f, 14.5f }) Place("key digit8", 4.5f, y);
             Place("key digit8", 5.5f, 7.5f);
             Place("key digit2", 5, 9);

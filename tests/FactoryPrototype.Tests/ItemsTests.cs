@@ -59,6 +59,8 @@ namespace FactoryPrototype.Tests
             Run("hold leftShift", "ui Craft: Gear", "release leftShift");
             Assert.Contains("Cancel craft: Gear/Label: 9\n", Screen);
             Assert.Equal(0, Session.Factory.Global[Item.Plate]);
+            // The row is disabled now; pointing at it shows why in its tooltip.
+            Assert.Contains("Need 2 Iron plate in global storage.", Look("ui Craft: Gear"));
             Run("ui Cancel craft: Gear");
             Assert.Contains("Cancel craft: Gear/Label: 8\n", Screen);
             Run("ui Cancel craft: Gear right");

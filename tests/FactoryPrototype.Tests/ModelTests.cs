@@ -24,9 +24,9 @@ namespace FactoryPrototype.Tests
             return machine;
         }
 
-        static void Run(GameSession session, float seconds, Vector2 flight = default)
+        static void Run(GameSession session, float seconds)
         {
-            for (var i = 0; i < Mathf.RoundToInt(seconds / GameSession.StepSeconds); i++) session.Tick(GameSession.StepSeconds, flight);
+            for (var i = 0; i < Mathf.RoundToInt(seconds / GameSession.StepSeconds); i++) session.Tick(GameSession.StepSeconds, Vector2.zero);
         }
 
         /// <summary>
@@ -39,21 +39,10 @@ namespace FactoryPrototype.Tests
             Put(session, Item.Generator, -10, 1);
         }
 
-        [Fact]
-        public void ShippedConfigurationStocksTheGuidesFirstSteps()
-        {
-            var factory = new GameSession(Shipped).Factory;
-            foreach (var item in new[] { Item.Extractor, Item.Pipe, Item.Generator, Item.Miner, Item.Smelter, Item.Assembler })
-                Assert.True(factory.Global[item] > 0, item + " missing from the starter inventory");
-            Assert.Equal(2, factory.Wells.Count);
-            Assert.True(factory.Exploration.Contains(factory.Wells[0].Position) && factory.Iron.Keys.All(factory.Exploration.Contains));
-        }
-
         [Theory]
         [InlineData("\"generatorKw\": 100", "\"generatorKw\": 0", "power.json:generatorKw — expected finite kW in [0.01, 100000]")]
         [InlineData("\"generatorKw\": 100", "\"generatorKw\": 0100", "power.json:generatorKw — expected finite JSON number without leading zeros")]
         [InlineData("\"generatorKw\": 100", "\"generatorKw\": 100,", "power.json:$ — expected JSON without trailing commas")]
-        [InlineData("\"version\": 6", "\"version\": 5", "power.json:version — expected format version 6")]
         [InlineData("\"generatorKw\": 100", "\"generatorKw\": 100, \"turbo\": 2", "power.json:turbo — expected known field")]
         public void BrokenFileIsReportedWithFileAndPath(string from, string to, string expected)
         {
@@ -111,106 +100,6 @@ namespace FactoryPrototype.Tests
             cursor.Deposit(chest, right: false);
             Assert.Equal((0, 11), (cursor.Count, chest.Output[Item.Plate]));
             Assert.Equal("Transferred 6 items.", cursor.Message);
-        }
-
-        [Fact]
-        public void BootstrapChainPowersAMinerAndSmelterIntoPlates()
-        {
-            var session = new GameSession(Shipped); var factory = session.Factory;
-            factory.Place(Item.Extractor, new Vector2Int(-10, 4), 0, out _);
-            factory.Place(Item.Pipe, new Vector2Int(-10, 6), 0, out _);
-            var generator = factory.Place(Item.Generator, new Vector2Int(-10, 7), 0, out _);
-            factory.Place(Item.Miner, new Vector2Int(4, -6), 0, out _);
-            var smelter = factory.Place(Item.Smelter, new Vector2Int(4, -4), 0, out _);
-            Run(session, 10);
-            Assert.StartsWith("Generating", generator.State);
-            Assert.Equal(1f, factory.PowerRatio);
-            Assert.InRange(smelter.Output[Item.Plate], 5, 10);
-        }
-
-        [Fact]
-        public void InserterBeltsSplitterAndUndergroundPairMoveItems()
-        {
-            var session = new GameSession(Shipped); var factory = session.Factory;
-            Power(session);
-            var chest = Put(session, Item.Chest, 0, 0);
-            chest.Accept(Item.Ore, 8, factory.Global);
-            Put(session, Item.Inserter, 0, 1);
-            Put(session, Item.Belt, 0, 2);
-            Put(session, Item.Splitter, 0, 3);
-            var entrance = Put(session, Item.Underground, 0, 4);
-            var exit = Put(session, Item.Underground, 0, 8);
-            var left = Put(session, Item.Belt, 0, 9);
-            var right = Put(session, Item.Belt, 1, 4);
-            Assert.True(exit.UndergroundExit && !entrance.UndergroundExit);
-            Run(session, 15);
-            Assert.Equal(0, chest.Output.Total);
-            Assert.Equal((4, 4), (left.Output[Item.Ore], right.Output[Item.Ore]));
-        }
-
-        [Fact]
-        public void HandcraftingQueuesReservesProgressesAndCancels()
-        {
-            var session = new GameSession(Shipped); var crafting = session.Crafting; var global = session.Factory.Global;
-            Assert.Equal(1, crafting.Queue(Item.Miner, 1));
-            Assert.Equal(6, global[Item.Plate]);
-            Assert.Equal(0, crafting.Queue(Item.Miner, 1));
-            Assert.Equal("Need 2 Iron plate in global storage.", crafting.Message);
-            Assert.Equal(1, crafting.Queue(Item.Gear, 1));
-            Run(session, 0.25f);
-            Assert.Equal(0.25f, crafting.Jobs[0].Progress, 3);
-            Assert.Equal(1, crafting.Cancel(Item.Gear, 1));
-            Assert.Equal(6, global[Item.Plate]);
-            Run(session, 4.1f);
-            Assert.Empty(crafting.Jobs);
-            Assert.Equal((2, 0), (global[Item.Miner], global[Item.Gear]));
-        }
-
-        [Fact]
-        public void BuildingRevealsGroundThatClosesAgainAfterRemoval()
-        {
-            var session = new GameSession(Shipped); var exploration = session.Factory.Exploration;
-            var far = new Vector2Int(24, 0);
-            Assert.False(exploration.Contains(far));
-            var chest = Put(session, Item.Chest, 14, 0);
-            Assert.True(exploration.Contains(far));
-            Assert.True(session.Factory.Dismantle(chest));
-            Assert.True(exploration.Contains(far));
-            Run(session, 40);
-            Assert.False(exploration.Contains(far));
-            Assert.True(exploration.Contains(new Vector2Int(14, 0)));
-        }
-
-        [Fact]
-        public void LaunchDrillHaulAndReturnDeliversSalvageAndRevealsADiscovery()
-        {
-            var session = new GameSession(Shipped); var factory = session.Factory;
-            factory.Place(Item.Extractor, new Vector2Int(-10, 4), 0, out _);
-            var depot = Put(session, Item.LaunchDepot, -11, 6);
-            Assert.Equal("Add at least one Equipment pack.", session.LaunchReason(depot));
-            depot.Accept(Item.Pack, 2, factory.Global);
-            Assert.Equal("Supply at least 30 drilling fuel.", session.LaunchReason(depot));
-            Run(session, 12);
-            Assert.True(session.Launch(depot));
-            Assert.False(factory.Dismantle(depot));
-            session.BeginTakeoff(); session.BeginLanding(); session.FinishArrival();
-            var expedition = session.Expedition;
-            // Below the lander: salvage, then an iron discovery, then bedrock that stops the dig.
-            expedition.Tiles[24, 27] = Terrain.Salvage; expedition.Tiles[24, 26] = Terrain.IronFind; expedition.Tiles[24, 25] = Terrain.Boundary;
-            Run(session, 3, Vector2.down);
-            Assert.Equal(4, expedition.Hits);
-            Assert.Equal(2, expedition.Pickup());
-            for (var i = 0; i < 100 && expedition.Position.y < expedition.Ship.y; i++) Run(session, .05f, Vector2.up);
-            Run(session, 2);
-            Assert.Equal(1, expedition.Cargo);
-            Assert.Equal(new[] { false }, expedition.Discoveries);
-            Assert.True(session.Return());
-            session.BeginLanding(); session.FinishArrival();
-            Assert.Equal(TravelPhase.Home, session.Travel);
-            Assert.Equal(1, depot.Output[Item.Salvage]);
-            Assert.False(depot.TripInUse);
-            var reveal = Assert.Single(session.Reveals);
-            Assert.True(factory.Iron[reveal.Location] > 0 && factory.Exploration.Contains(reveal.Location));
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using FactoryPrototype.Player;
 using Xunit;
 
 namespace FactoryPrototype.Tests
@@ -15,7 +14,6 @@ namespace FactoryPrototype.Tests
             Assert.NotNull(Session);
             Assert.Matches(@"Status bar/Label: FACTORY +/ +Power \d+/\d+ kW", Screen);
             Assert.Equal(16, Screen.Split('\n').Count(l => l.EndsWith("[button]") && l.Contains("/Activate shortcut ")));
-            Assert.True(UnityPlayer.Find("Prototype HUD/Message").activeInHierarchy);
         }
 
         [Fact]

@@ -487,9 +487,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float time { get; private set; }
         public static double unscaledTimeAsDouble { get; private set; }
         public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static int frameCount { get; private set; }
@@ -499,11 +497,9 @@ namespace UnityEngine
             frameCount++;
             unscaledDeltaTime = dt;
             unscaledTimeAsDouble += dt;
-            deltaTime = dt;
-            time += deltaTime;
         }
 
-        internal static void Reset() { deltaTime = unscaledDeltaTime = time = 0; unscaledTimeAsDouble = 0; frameCount = 0; }
+        internal static void Reset() { unscaledDeltaTime = 0; unscaledTimeAsDouble = 0; frameCount = 0; }
     }
 
     public static class Screen

@@ -86,7 +86,7 @@ namespace UnityEngine
         }
     }
 
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     /// Orthographic only: transform.position is the view centre, orthographicSize half the view height.
     public sealed class Camera : Behaviour

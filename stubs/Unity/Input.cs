@@ -9,29 +9,27 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class ButtonControl
     {
-        bool down, pressed, released;
+        bool down, pressed;
         internal ButtonControl() { }
         public bool isPressed { get; private set; }
         public bool wasPressedThisFrame { get; private set; }
-        public bool wasReleasedThisFrame { get; private set; }
 
         /// A press and a release between two frames both show in the next frame.
         internal void Set(bool value)
         {
             if (value == down) return;
             down = value;
-            if (value) pressed = true; else released = true;
+            if (value) pressed = true;
         }
 
         internal void Latch()
         {
             isPressed = down;
             wasPressedThisFrame = pressed;
-            wasReleasedThisFrame = released;
-            pressed = released = false;
+            pressed = false;
         }
 
-        internal void Clear() { down = pressed = released = false; Latch(); }
+        internal void Clear() { down = pressed = false; Latch(); }
     }
 
     public sealed class KeyControl : ButtonControl { internal KeyControl() { } }

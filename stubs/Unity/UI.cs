@@ -97,7 +97,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Automatic = 3 }
+        public enum Mode { None = 0, Automatic = 3 }
         public Mode mode { get; set; }
     }
 
@@ -260,11 +260,10 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
         public ScreenMatchMode screenMatchMode { get; set; }
-        public float matchWidthOrHeight { get; set; }
         public float referencePixelsPerUnit { get; set; } = 100;
         Canvas canvas;
         float prevScaleFactor = 1;
@@ -284,8 +283,8 @@ namespace UnityEngine.UI
         {
             Vector2 screen = canvas.renderingDisplaySize;
             float x = screen.x / referenceResolution.x, y = screen.y / referenceResolution.y;
-            float scale = screenMatchMode == ScreenMatchMode.Expand ? Mathf.Min(x, y) : screenMatchMode == ScreenMatchMode.Shrink ? Mathf.Max(x, y)
-                : (float)Math.Pow(2, Mathf.Lerp((float)Math.Log(x, 2), (float)Math.Log(y, 2), matchWidthOrHeight));
+            // MatchWidthOrHeight at its default weight 0 matches the width.
+            float scale = screenMatchMode == ScreenMatchMode.Expand ? Mathf.Min(x, y) : x;
             SetScaleFactor(scale);
             SetReferencePixelsPerUnit(referencePixelsPerUnit);
         }

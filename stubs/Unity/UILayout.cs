@@ -5,7 +5,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft = 0, UpperRight = 2, LowerLeft = 6, LowerRight = 8 }
+    public enum TextAnchor { UpperRight = 2 }
 
     public class RectOffset
     {
@@ -145,8 +145,8 @@ namespace UnityEngine.UI
     // Cells fill rows from the start corner (horizontal start axis).
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner { UpperLeft = 0, UpperRight = 1, LowerLeft = 2, LowerRight = 3 }
-        public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
+        public enum Corner { UpperRight = 1 }
+        public enum Constraint { Flexible = 0, FixedColumnCount = 1 }
         public Corner startCorner { get; set; }
         public Vector2 cellSize { get; set; } = new Vector2(100, 100);
         public Vector2 spacing { get; set; }
@@ -155,13 +155,12 @@ namespace UnityEngine.UI
 
         int Columns(int count) =>
             constraint == Constraint.FixedColumnCount ? constraintCount
-            : constraint == Constraint.FixedRowCount ? Mathf.Max(1, Mathf.CeilToInt(count / (float)constraintCount - .001f))
             : Mathf.Max(1, Mathf.FloorToInt((rectTransform.rect.width - padding.horizontal + spacing.x + .001f) / (cellSize.x + spacing.x)));
 
         internal override float Height(bool min)
         {
             int count = rectChildren.Count;
-            int rows = constraint == Constraint.FixedRowCount ? constraintCount : Mathf.CeilToInt(count / (float)Columns(count) - .001f);
+            int rows = Mathf.CeilToInt(count / (float)Columns(count) - .001f);
             return padding.vertical + (cellSize.y + spacing.y) * rows - spacing.y;
         }
 
@@ -186,20 +185,20 @@ namespace UnityEngine.UI
 
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public enum FitMode { Unconstrained, PreferredSize }
         internal static readonly List<ContentSizeFitter> active = new List<ContentSizeFitter>();
         public FitMode verticalFit { get; set; }
         protected override void OnEnable() { base.OnEnable(); active.Add(this); }
         protected override void OnDisable() { active.Remove(this); base.OnDisable(); }
 
-        // Sets the height, with the current anchors, to the layout height the fit mode asks for.
+        // Sets the height, with the current anchors, to the preferred layout height.
         internal void Fit()
         {
             if (verticalFit == FitMode.Unconstrained) return;
             var rect = (RectTransform)transform;
             float parent = rect.parent is RectTransform parentRect ? parentRect.rect.height : 0;
             var size = rect.sizeDelta;
-            size.y = LayoutUtility.Height(rect, verticalFit == FitMode.MinSize) - parent * (rect.anchorMax.y - rect.anchorMin.y);
+            size.y = LayoutUtility.GetPreferredHeight(rect) - parent * (rect.anchorMax.y - rect.anchorMin.y);
             rect.sizeDelta = size;
         }
     }

@@ -41,7 +41,7 @@ namespace FactoryPrototype {
   /// <summary>
   /// An input slot can refuse to release an item the building is still using.
   /// </summary>
-  public void Machine(Machine machine,bool output,Item item,bool right,bool fast){if(!Live(machine)){Return();Message="Building is no longer available; held items returned to global storage.";return;}if(!output&&item!=Item.None&&!machine.CanWithdraw(item)){Message="Drill upgrade is in use by the expedition.";return;}int moved=0;
+  public void Machine(Machine machine,bool output,Item item,bool right,bool fast){if(!Live(machine)){Return();Message="Building is no longer available; held items returned to global storage.";return;}if(!output&&item!=Item.None&&(fast||Count==0)&&!machine.CanWithdraw(item)){Message="Drill upgrade is in use by the expedition.";return;}int moved=0;
    // A fast click on the empty slot feeds every item type from global storage into the building.
    // On a specific slot it moves that buffer's stock into storage instead.
    if(fast){if(item==Item.None)foreach(Item resource in System.Enum.GetValues(typeof(Item)))moved+=factory.Feed(machine,resource,Amount(factory.Global[resource],right));else{Inventory source=output?machine.Output:machine.Input;moved=source.Take(item,Amount(source[item],right));factory.Global.Add(item,moved);}}

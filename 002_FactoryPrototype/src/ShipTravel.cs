@@ -164,7 +164,7 @@ namespace FactoryPrototype
             if (session == null || !session.Travelling || session.Travel == TravelPhase.Pressed)
             {
                 if (rocket) { rocket.enabled = false; }
-                effects.Clear();
+                effects?.Clear();
                 End();
                 return;
             }
@@ -182,7 +182,7 @@ namespace FactoryPrototype
             rocket.transform.position = p;
             // Ground effects get the unshaken Origin, so glow and dust stay still while the flames
             // follow the jittered position.
-            effects.Draw(Origin, p, time, lift, power);
+            effects?.Draw(Origin, p, time, lift, power);
             // The dark overlay rises over 4.75–5.05 and clears by 5.4; at 4.9, Smooth(0.5) gives
             // alpha 0.5.
             float flash = time >= 4.75f && time <= 5.4f

@@ -180,7 +180,7 @@ namespace FactoryPrototype
                     if (item.Value <= 0 || p.x < low.x - 1 || p.x > high.x || p.y < low.y - 1 || p.y > high.y) continue;
                     // Abs handles negative coordinates; for (2, 3), 127 % 7 = 1, so variation is
                     // 1/7 and the size is about 0.886.
-                    float variation = Mathf.Abs((p.x * 17 + p.y * 31) % 7) / 7;
+                    float variation = Mathf.Abs((p.x * 17 + p.y * 31) % 7) / 7f;
                     Quad(resources, p + Vector2.one * .5f, Vector2.one * (.86f + variation * .18f), 4, 3, 2,
                          Color.Lerp(new Color(.59f, .67f, .72f), Color.white, variation), Mathf.Abs(p.x + p.y) % 4);
                 }

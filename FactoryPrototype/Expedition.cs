@@ -104,7 +104,7 @@ public sealed class Expedition {
   if(input.sqrMagnitude>.01f&&blocked is Vector2Int p&&HitCooldown==0)Drill(p);
   // Carried items chase points spaced behind the craft, opposite the input. The exponential factor
   // makes the easing independent of frame rate, and with no input every target sits on the craft.
-  int ping=0; foreach(var item in Items.Where(i=>i.Carried)) item.Position=Vector2.Lerp(item.Position,Position-input*(Player.Hauling.TrailDistance+(ping++)*Player.Hauling.TrailSpacing),1-Mathf.Exp(-dt*Player.Hauling.TrailResponse));
+  int trailIndex=0; foreach(var item in Items.Where(i=>i.Carried)) item.Position=Vector2.Lerp(item.Position,Position-input*(Player.Hauling.TrailDistance+(trailIndex++)*Player.Hauling.TrailSpacing),1-Mathf.Exp(-dt*Player.Hauling.TrailResponse));
   // Iterates a copy because deposited items are removed. Salvage goes into Cargo until capacity
   // and otherwise stays loose, with a warning only if it is carried. Discoveries are always taken
   // and recorded as true for oil.

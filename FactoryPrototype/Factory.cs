@@ -301,15 +301,15 @@ namespace FactoryPrototype
         {
             if (dt <= 0) return;
             Elapsed += dt;
-            foreach (var miner in Machines.Where(m => m.Kind == Item.Extractor))
+            foreach (var extractor in Machines.Where(m => m.Kind == Item.Extractor))
             {
-                var well = WellFor(miner); var rate = well.Rate;
-                var added = miner.Fluid.Add(Liquid.Oil,
+                var well = WellFor(extractor); var rate = well.Rate;
+                var added = extractor.Fluid.Add(Liquid.Oil,
                     rate * Config.Buildings.Extractor.Extraction.Speed * dt);
                 // Converts the oil actually added back into seconds of full-rate pumping. For
                 // example, rate 2 with 1 unit added counts 0.5 s, whatever the speed setting.
                 well.ActiveSeconds += added / rate;
-                miner.State = added > 0 ? "Extracting" : "Output blocked";
+                extractor.State = added > 0 ? "Extracting" : "Output blocked";
             }
             Fluids.Tick(dt);
             var demanding = new List<Machine>();
@@ -600,9 +600,9 @@ namespace FactoryPrototype
                 OccupancyChanged?.Invoke(new RectInt(min, max - min));
                 // The reported position is the first well, or the ore cell nearest the candidate,
                 // with ties broken by x then y.
-                var ultimate = oil ? wells[0].Position : cells.OrderBy(p => (p - candidate).sqrMagnitude)
+                var location = oil ? wells[0].Position : cells.OrderBy(p => (p - candidate).sqrMagnitude)
                     .ThenBy(p => p.x).ThenBy(p => p.y).First();
-                return new RevealResult(RevealCount, oil, ultimate, new RectInt(min, max - min), wells,
+                return new RevealResult(RevealCount, oil, location, new RectInt(min, max - min), wells,
                     oil ? new List<Vector2Int>() : cells);
             }
         }

@@ -105,7 +105,7 @@ public sealed partial class FluidSystem {
 	/// network.
 	/// </summary>
 	public List<Machine> Network(Machine m) => membership.TryGetValue(m, out var g) ? g : new List<Machine>();
-	public FluidSection DiscardContents(Machine pipe) {
+	public FluidSection DiscardSection(Machine pipe) {
 		var section = new FluidSection(); var group = Network(pipe); foreach (var m in group) { section.Machines.Add(m); section.Buffers.Add(m.Fluid); }
 		// Input machines add their Fluid buffer, and output machines add Product for a refinery
 		// and Fluid otherwise; matching is by list reference, so a pipe outside every network
@@ -113,7 +113,7 @@ public sealed partial class FluidSystem {
 		foreach (var m in factory.Machines) { if (HasInput(m) && AtPort(m, false) == group) { section.Machines.Add(m); section.Buffers.Add(m.Fluid); } if (HasOutput(m) && AtPort(m, true) == group) { section.Machines.Add(m); section.Buffers.Add(m.Kind == Item.Refinery ? m.Product : m.Fluid); } }
 		return section;
 	}
-	public float EmptyNetwork(Machine pipe) => DiscardContents(pipe).Empty();
+	public float EmptyNetwork(Machine pipe) => DiscardSection(pipe).Empty();
 	/// <summary>
 	/// Spreads the total in proportion to capacity, under the liquid of the first member holding
 	/// more than 0.0001; capacities 10 and 30 holding 8 and 0 end with 2 and 6.

@@ -24,7 +24,7 @@ public sealed class GameSession {
   /// starts landing.
   /// </summary>
   public Expedition VisibleExpedition=>Returning?(Travel==TravelPhase.Takeoff?Expedition:null):(Travel==TravelPhase.Pressed||Travel==TravelPhase.Takeoff?null:Expedition);
-  public FluidSection DiscardContents(Machine pipe)=>Factory.Fluids.DiscardContents(pipe);
+  public FluidSection DiscardSection(Machine pipe)=>Factory.Fluids.DiscardSection(pipe);
  public string DiscoveryRecoveryError{get;private set;}
  public void Tick(float dt,Vector2 flight){if(Paused){Cursor.Return();return;}
   // Clamping to 0.25 s means a long stall runs at most five fixed steps, and any remainder below
@@ -36,12 +36,12 @@ public sealed class GameSession {
  /// Launch shows as the message.
  /// </summary>
  public string LaunchReason(Machine depot){if(Paused)return"Resume before launching.";if(Expedition!=null||Travelling)return"An expedition is already underway.";if(depot?.Kind!=Item.LaunchDepot||!Factory.Machines.Contains(depot))return"Select a Launch depot.";if(depot.SelectedPacks<1)return"Add at least one Equipment pack.";if(depot.Fluid.Amount<Config.Progression.Ship.MinimumDrillFuel)return$"Supply at least {Config.Progression.Ship.MinimumDrillFuel:0.###} drilling fuel.";return null;}
- public bool Launch(Machine depot){var reason=LaunchReason(depot);if(reason!=null){Message=reason;return false;}Expedition carrier;int packCount=depot.SelectedPacks;
+ public bool Launch(Machine depot){var reason=LaunchReason(depot);if(reason!=null){Message=reason;return false;}Expedition expedition;int packCount=depot.SelectedPacks;
   // The expedition is built before the depot is touched, so if construction throws, the packs and
   // fuel stay in place. Fuel is copied into a new buffer of equal capacity before the depot tank
   // is emptied. Each trip's seed is derived from the session seed and the next trip number. The
   // drill upgrade is only checked here, not taken.
-  try{var tank=new FluidBuffer(depot.Fluid.Capacity);tank.Add(depot.Fluid.Kind,depot.Fluid.Amount);carrier=new Expedition(Config,seed+(Trip+1)*7919,packCount,tank,0,depot.Input[Item.DrillUpgrade]>0);}catch(Exception exception){Message="Unable to prepare expedition: "+exception.Message;return false;}Cursor.Return();depot.Input.Take(Item.Pack,packCount);depot.Fluid.Empty();depot.TripInUse=true;Departure=depot;Expedition=carrier;Trip++;Travel=TravelPhase.Pressed;Message="Launching expedition "+Trip+"…";return true;}
+  try{var tank=new FluidBuffer(depot.Fluid.Capacity);tank.Add(depot.Fluid.Kind,depot.Fluid.Amount);expedition=new Expedition(Config,seed+(Trip+1)*7919,packCount,tank,0,depot.Input[Item.DrillUpgrade]>0);}catch(Exception exception){Message="Unable to prepare expedition: "+exception.Message;return false;}Cursor.Return();depot.Input.Take(Item.Pack,packCount);depot.Fluid.Empty();depot.TripInUse=true;Departure=depot;Expedition=expedition;Trip++;Travel=TravelPhase.Pressed;Message="Launching expedition "+Trip+"…";return true;}
  public void BeginTakeoff(){if(Travel==TravelPhase.Pressed)Travel=TravelPhase.Takeoff;}public void BeginLanding(){if(Travel==TravelPhase.Takeoff)Travel=TravelPhase.Landing;}
  /// <summary>
  /// Called when a travel animation ends. It completes a return, or enters Exploring after a launch.

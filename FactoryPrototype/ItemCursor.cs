@@ -51,7 +51,7 @@ namespace FactoryPrototype {
 /// Deposits onto the building as a whole. Accept decides which buffer receives the items, and only
 /// the accepted amount leaves the cursor.
 /// </summary>
-public void Deposit(Machine machine,bool right,bool bulk=false){if(!Live(machine)){Message="Click a compatible building or inventory slot.";return;}Item item=Type;int moved=machine.Accept(item,right?1:Amount(Count,bulk),factory.Global);held.Take(item,moved);ReportDeposit(machine,item,moved);}
+public void Deposit(Machine machine,bool right,bool half=false){if(!Live(machine)){Message="Click a compatible building or inventory slot.";return;}Item item=Type;int moved=machine.Accept(item,right?1:Amount(Count,half),factory.Global);held.Take(item,moved);ReportDeposit(machine,item,moved);}
   void ReportDeposit(Machine machine,Item item,int moved){string blocked=machine.InputBlockReason(item);Report(moved,blocked??"No held items to transfer.");if(moved>0&&Count>0&&blocked!=null)Message+=" "+blocked+" Remaining items stay on the cursor.";}
  /// <summary>
  /// Placement uses the held item's type and also passes the held stack itself.

@@ -882,8 +882,8 @@ namespace FactoryPrototype
                     if (Session.Cursor.Count > 0)
                     {
                         // With Ctrl, a held stack is deposited into the target, and right click
-                        // makes it a bulk deposit.
-                        Session.Cursor.Deposit(target, right: false, bulk: mouse.rightButton.wasPressedThisFrame);
+                        // deposits half of it.
+                        Session.Cursor.Deposit(target, right: false, half: mouse.rightButton.wasPressedThisFrame);
                         Session.Message = Session.Cursor.Message;
                         return;
                     }
@@ -923,7 +923,7 @@ namespace FactoryPrototype
                     // again nor paints.
                     if (mouse.rightButton.wasPressedThisFrame) rightGestureBlocked = true;
                     else leftGestureBlocked = true;
-                    Session.Cursor.Deposit(target, right: mouse.rightButton.wasPressedThisFrame, bulk: false);
+                    Session.Cursor.Deposit(target, right: mouse.rightButton.wasPressedThisFrame, half: false);
                     Session.Message = Session.Cursor.Message;
                     return;
                 }

@@ -485,7 +485,7 @@ public sealed class PrototypeHud : MonoBehaviour
         // Membership depends only on equipment placement, never current levels. Keep the identical snapshot immutable.
         if (discardRevision == session.Factory.Fluids.Revision && discardDetached == (session.Expedition != null) && DiscardSelection != null) return;
         discardRevision = session.Factory.Fluids.Revision; discardDetached = session.Expedition != null;
-        DiscardSelection = session.DiscardContents(machine);
+        DiscardSelection = session.DiscardSection(machine);
     }
     /// <summary>
     /// Returns screen-pixel rectangles of visible panels, with includeVisualOnly adding the

@@ -46,8 +46,8 @@ namespace FactoryPrototype
             var preview = new Machine(factory.Config, -1, kind, position, rotation);
             if (IsEndpoint(kind))
                 preview.UndergroundExit =
-                    roleOverride ?? Nearest(preview, -1, factory.Machines) is { } author &&
-                    !author.UndergroundExit;
+                    roleOverride ?? Nearest(preview, -1, factory.Machines) is { } behind &&
+                    !behind.UndergroundExit;
             return preview;
         }
 

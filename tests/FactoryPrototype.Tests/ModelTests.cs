@@ -92,7 +92,7 @@ namespace FactoryPrototype.Tests
             Assert.Equal(20, cursor.Count);
             cursor.Deposit(chest, right: true);
             Assert.Equal(1, chest.Output[Item.Plate]);
-            cursor.Deposit(chest, right: false, bulk: true);
+            cursor.Deposit(chest, right: false, half: true);
             Assert.Equal(11, chest.Output[Item.Plate]);
             cursor.Return();
             cursor.Machine(chest, true, Item.Plate, true, false);

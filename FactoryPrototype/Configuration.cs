@@ -329,7 +329,7 @@ namespace FactoryPrototype {
                 "expedition-player", "shipInteraction.unloadDistance", "unloaded salvage outside auto-deposit radius", c.Player.ShipInteraction.UnloadDistance.ToString());
             // Every effective interval, meaning configured seconds divided by building speed, must
             // last at least one 0.05 s step. Mining 0.1 s at speed 4 gives 0.025 s and fails.
-            const float step = 0.05f;
+            const float step = GameSession.StepSeconds;
             var miner = c.Buildings.Miner; var inserter = c.Buildings.Inserter;
             Require(miner.Mining.Seconds / miner.Production.Speed >= step,
                 "buildings", "miner.mining.seconds", "effective mining interval at least one simulation step", "sub-step work interval");

@@ -22,7 +22,7 @@ public sealed class FactoryExploration {
 		/// One uint per row, with bit x set for column x; Permanent marks tiles opened by Reveal,
 		/// which never fade.
 		/// </summary>
-		public readonly uint[] Visible = new uint[32], Permanent = new uint[32];
+		public readonly uint[] Visible = new uint[ChunkSize], Permanent = new uint[ChunkSize];
 		/// <summary>
 		/// Per-tile count of covering buildings, indexed by Index; Support and Permanent together
 		/// decide whether a visible tile may fade.

@@ -87,7 +87,7 @@ namespace FactoryPrototype {
     /// <summary>
     /// Every section file carries $schema and Version, and both of Version's bounds are 6.
     /// </summary>
-    [JsonProperty, Setting("Complete-set format version.", "version", 6, 6)] public int Version { get; private set; }
+    [JsonProperty, Setting("Complete-set format version.", "version", GameplayConfiguration.ExpectedVersion, GameplayConfiguration.ExpectedVersion)] public int Version { get; private set; }
   }
 
   public sealed class Cell { [JsonProperty, Setting("Horizontal grid coordinate.", "tiles", -10000, 10000)] public int X { get; private set; } [JsonProperty, Setting("Vertical grid coordinate.", "tiles", -10000, 10000)] public int Y { get; private set; } }

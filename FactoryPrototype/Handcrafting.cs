@@ -30,7 +30,7 @@ namespace FactoryPrototype {
    bool Need(Item item,int count){int used=Math.Min(count,surplus[item]);surplus[item]-=used;count-=used;used=Math.Min(count,remaining[item]);remaining[item]-=used;reserve[item]+=used;count-=used;if(count==0)return true;
     // An item stays in visiting while its ingredients are planned, so a recipe that reaches itself
     // again is reported as a cycle instead of recursing forever.
-    if(!Allowed(item)){missing=$"Need {count} {Catalog.Name(item)} in global storage.";return false;}if(!visiting.Add(item)){missing="Recipe dependency cycle.";return false;}var recipe=config.Recipes[item];while(count>0){foreach(var ingredient in recipe.Ingredients)if(!Need(ingredient.Key,ingredient.Value))return false;steps.Add(recipe);count-=recipe.Count;}surplus[item]+=-count;visiting.Remove(item);return true;}
+    if(!Allowed(item)){missing=$"Need {count} {Catalog.Name(item)} in global storage.";return false;}if(!visiting.Add(item)){missing="Recipe dependency cycle.";return false;}var recipe=config.Recipes[item];while(count>0){foreach(var ingredient in recipe.Ingredients)if(!Need(ingredient.Key,ingredient.Value))return false;steps.Add(recipe);count-=recipe.Count;}surplus[item]-=count;visiting.Remove(item);return true;}
    // The root recipe is planned once per call, whatever its Count. The output is marked as
    // visiting so that an ingredient needing it counts as a cycle.
    var root=config.Recipes[output];visiting.Add(output);foreach(var ingredient in root.Ingredients)if(!Need(ingredient.Key,ingredient.Value)){reason=missing;return false;}steps.Add(root);

@@ -25,7 +25,7 @@ namespace FactoryPrototype
         /// sequence and lasts TravelCameraDuration. It starts ShipHover units above the travel
         /// origin at zoom FirstAscentCameraZoom.
         /// </summary>
-        private const float TravelCameraStart = 7.7f, TravelCameraDuration = 1.3000002f, ShipHover = 1.1f, FirstAscentCameraZoom = 4.45f;
+        private const float TravelCameraStart = ShipTravel.TouchdownSeconds, TravelCameraDuration = ShipTravel.SequenceSeconds - TravelCameraStart, ShipHover = 1.1f, FirstAscentCameraZoom = 4.45f;
 
         public TMPro.TMP_FontAsset Font;
         /// <summary>
@@ -321,7 +321,7 @@ namespace FactoryPrototype
             Session.Cursor.Return();
             Hud.HideInventory();
             Placing = item;
-            // Command is always placed unrotated; RotateTarget also refuses to rotate it.
+            // A pipe is always placed unrotated; RotateTarget also refuses to rotate it.
             if (item == Item.Pipe)
                 Rotation = 0;
             UndergroundRoleOverride = null;
@@ -356,12 +356,12 @@ namespace FactoryPrototype
             }
             // Oil takes precedence over iron. Iron counts only while its remaining amount is above
             // zero.
-            Item resource = factory.OilAt(cell) != null ? Item.Extractor
+            Item building = factory.OilAt(cell) != null ? Item.Extractor
                           : (factory.Iron.TryGetValue(cell, out int amount) && amount > 0 ? Item.Miner : Item.None);
-            if (resource == Item.None)
+            if (building == Item.None)
                 return;
-            Choose(resource);
-            Session.Message = "Selected " + Catalog.Name(resource) + " type. Place from global inventory.";
+            Choose(building);
+            Session.Message = "Selected " + Catalog.Name(building) + " type. Place from global inventory.";
         }
         public void ClearCursor()
         {
@@ -609,13 +609,13 @@ namespace FactoryPrototype
             world.Draw(Session, ViewCamera);
             terrain.Draw(Session, ViewCamera);
             sprites.Draw(Session, ViewCamera, PlacementItem, PlacementOrigin, Rotation, PlacementPreview);
-            Machine pipeProjection = PlacementPreview;
+            Machine preview = PlacementPreview;
             // Without a placement item, no error is computed and no projection is drawn.
-            string pipeProjectionError = PlacementItem == Item.None ? null : PlacementError;
-            pipeConnections.Draw(Session, pipeProjectionError == null ? pipeProjection : null);
+            string previewError = PlacementItem == Item.None ? null : PlacementError;
+            pipeConnections.Draw(Session, previewError == null ? preview : null);
             // During travel the selection and the output display are hidden. Hover is shown only
             // while nothing is being placed.
-            indicators.Draw(Session, ViewCamera, PlacementItem, PlacementOrigin, Rotation, Session.Travelling ? null : Selected, SelectedResource, ShowOutputs && !Session.Travelling, PlacementItem == Item.None ? Hovered : null, pipeProjection, pipeProjectionError, Hud.DiscardSelection, SelectedRock);
+            indicators.Draw(Session, ViewCamera, PlacementItem, PlacementOrigin, Rotation, Session.Travelling ? null : Selected, SelectedResource, ShowOutputs && !Session.Travelling, PlacementItem == Item.None ? Hovered : null, preview, previewError, Hud.DiscardSelection, SelectedRock);
             try
             {
                 if (travel && travel.isActiveAndEnabled)
@@ -823,7 +823,7 @@ namespace FactoryPrototype
             DrawWorld();
         }
         /// <summary>
-        /// With a placement item, R rotates the preview, except for Command. Example: Rotation 0
+        /// With a placement item, R rotates the preview, except for a pipe. Example: Rotation 0
         /// with Shift gives (0 − 1 + 4) % 4 = 3. A held non-building stack blocks rotation.
         /// Otherwise the machine under the mouse, or the selection when the cell is empty, is
         /// rotated by the factory.

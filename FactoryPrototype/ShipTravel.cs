@@ -16,7 +16,7 @@ namespace FactoryPrototype
     public sealed class ShipTravel : GeometryView
     {
         /// <summary>
-        /// Time spent in the Takeoff phase before anything is drawn; Advance subtracts it, so the
+        /// Time spent in the Pressed phase before anything is drawn; Advance subtracts it, so the
         /// sequence clock restarts at ignition.
         /// </summary>
         public const float PressedSeconds = 2.0f;
@@ -31,8 +31,7 @@ namespace FactoryPrototype
         public const float TouchdownSeconds = 7.7f;
         public const float SequenceSeconds = 9f;
         /// <summary>
-        /// World size of one art pixel on each axis; ShipTravelEffects repeats the same pair as X
-        /// and Y.
+        /// World size of one art pixel on each axis; ShipTravelEffects names the same pair X and Y.
         /// </summary>
         internal const float PixelX = 0.015f;
         internal const float PixelY = 0.016161617f;
@@ -44,8 +43,8 @@ namespace FactoryPrototype
         protected override int Order => 100;
         public float SequenceTime
         {
-            // In Arrived, elapsed restarts at the switch, so adding SceneSwitchSeconds keeps one
-            // timeline; for example, elapsed 1.0 in Arrived reads as 6.05.
+            // In Landing, elapsed restarts at the switch, so adding SceneSwitchSeconds keeps one
+            // timeline; for example, elapsed 1.0 in Landing reads as 6.05.
             get
             {
                 return session == null || session.Travel != TravelPhase.Landing
@@ -57,9 +56,9 @@ namespace FactoryPrototype
         {
             get
             {
-                // Returns the departure point when exactly one of Returning and the Landing phase
-                // holds. An outbound trip rises from Departure during Landing and comes down at
-                // the expedition ship in Arrived; a returning trip does the reverse.
+                // Returns the departure point when exactly one of Returning and the Takeoff phase
+                // holds. An outbound trip rises from Departure during Takeoff and comes down at
+                // the expedition ship in Landing; a returning trip does the reverse.
                 return session.Returning != (session.Travel == TravelPhase.Takeoff)
                     ? (session.Departure?.Center ?? Vector2.zero)
                     : session.Expedition.Ship + Vector2.up * 0.3f;
@@ -105,7 +104,7 @@ namespace FactoryPrototype
             if (!focused || session.Paused) { return; }
             elapsed += Mathf.Max(0f, dt);
             // The checks run in order within one call, so a large dt can cross several marks.
-            // Subtracting keeps the leftover time: elapsed 2.3 in Takeoff becomes 0.3 after
+            // Subtracting keeps the leftover time: elapsed 2.3 in Pressed becomes 0.3 after
             // BeginTakeoff.
             if (session.Travel == TravelPhase.Pressed && elapsed >= PressedSeconds)
             {
@@ -117,7 +116,7 @@ namespace FactoryPrototype
                 elapsed -= SceneSwitchSeconds;
                 session.BeginLanding();
             }
-            // 3.95 seconds in Arrived brings the sequence clock to 9.
+            // 3.95 seconds in Landing brings the sequence clock to 9.
             if (session.Travel == TravelPhase.Landing && elapsed >= SequenceSeconds - SceneSwitchSeconds)
             {
                 session.FinishArrival();
@@ -143,7 +142,7 @@ namespace FactoryPrototype
             float climb = time < SceneSwitchSeconds
                 ? Mathf.Clamp01((time - IgnitionSeconds) / AscentSeconds)
                 : 1f - Mathf.Clamp01((time - DescentStartSeconds) / (TouchdownSeconds - DescentStartSeconds));
-            return 10.505051f * Mathf.Pow(climb, 2.6f);
+            return 650f * PixelY * Mathf.Pow(climb, 2.6f);
         }
         /// <summary>
         /// Thrust rises from 0.12 to 1 during ignition and holds at 1 until the switch. It sits at
@@ -160,7 +159,7 @@ namespace FactoryPrototype
         public void Draw(Camera camera)
         {
             Begin();
-            // Nothing is shown during Takeoff, the delay before ignition.
+            // Nothing is shown during Pressed, the delay before ignition.
             if (session == null || !session.Travelling || session.Travel == TravelPhase.Pressed)
             {
                 if (rocket) { rocket.enabled = false; }
@@ -249,8 +248,8 @@ namespace FactoryPrototype
         readonly Layer ground;
         readonly Layer exhaust;
         readonly Layer dust;
-        const float X = 0.015f;
-        const float Y = 0.016161617f;
+        const float X = ShipTravel.PixelX;
+        const float Y = ShipTravel.PixelY;
         public ShipTravelEffects(Transform parent)
         {
             Shader shader = Resources.Load<Shader>("ShipExhaust");
@@ -292,7 +291,7 @@ namespace FactoryPrototype
             // height.
             if (pixels < 170f)
             {
-                ground.Glow(origin + Offset(0f, 52f), (100f + power * 35f) * X, .45252526f,
+                ground.Glow(origin + Offset(0f, 52f), (100f + power * 35f) * X, 28f * Y,
                             Color(255f, 151f, 53f, power * .32f * Mathf.Exp(-pixels / 100f)));
             }
             Flame(ship + Offset(-51f, 25f), power, time, pixels, 499f);
@@ -355,7 +354,7 @@ namespace FactoryPrototype
                 exhaust.Strip(Edge(a, -1f), Edge(a, 1f), Edge(b, -1f), Edge(b, 1f), Shade(a), Shade(b));
             }
             // A bright core glow sits at the nozzle.
-            exhaust.Glow(nozzle + Offset(0f, 12f), .12f, .42020205f, Color(255f, 248f, 202f, power * .9f));
+            exhaust.Glow(nozzle + Offset(0f, 12f), 8f * X, 26f * Y, Color(255f, 248f, 202f, power * .9f));
         }
         public void Clear() { ground.Clear(); exhaust.Clear(); dust.Clear(); }
         public void Dispose() { ground.Dispose(); exhaust.Dispose(); dust.Dispose(); }

@@ -100,9 +100,9 @@ public sealed class HudFocus:MonoBehaviour,ISelectHandler,IDeselectHandler,IPoin
 
 public sealed class HudHint:MonoBehaviour,IPointerEnterHandler,IPointerExitHandler { RectTransform panel,canvas;TextMeshProUGUI label,count;Func<string> text;Func<int> owned;static HudHint showing;bool hovered;AccessibilityHierarchy hierarchy;public AccessibilityNode Node {get;private set;}
  /// <summary>
- /// Item 0 means no icon or count column.
+ /// Item.None means no icon or count column.
  /// </summary>
- public void Initialize(HudWidgets ui,RectTransform root,string name,string hint) { Setup(ui,root,name,()=>name+"\n\n"+hint,0,null); }
+ public void Initialize(HudWidgets ui,RectTransform root,string name,string hint) { Setup(ui,root,name,()=>name+"\n\n"+hint,Item.None,null); }
  /// <summary>
  /// The text is rebuilt on every Position call, so owned counts stay current. The count defaults to
  /// global stock of the item.
@@ -110,8 +110,8 @@ public sealed class HudHint:MonoBehaviour,IPointerEnterHandler,IPointerExitHandl
  public void ItemPopup(HudWidgets ui,RectTransform root,PrototypeController game,Item item,bool recipe=false,Func<string> extra=null,Func<int> sourceCount=null) { Setup(ui,root,(recipe?"Recipe: ":"Item: ")+Catalog.Name(item),()=>{var text=(recipe?"Recipe":"Item")+"\n\n"+Catalog.Name(item)+"\n\n"+Catalog.Description(item,game.Session.Config);if(Catalog.IsBuilding(item)){var size=game.Session.Config.Size(item);text+=$"\n\nBuild size {size.x} × {size.y}";}if(recipe&&game.Session.Config.Recipes.TryGetValue(item,out var definition)){text+=$"\nOutput ×{definition.Count} · {definition.Seconds:0.###}s\n\nIngredients";foreach(var (requirement,needed) in definition.Ingredients)text+=$"\n{Catalog.Name(requirement)} ×{needed} / {game.Session.Factory.Global[requirement]} owned";}if(extra!=null)text+="\n\n"+extra();return text;},item,sourceCount??(()=>game.Session.Factory.Global[item])); }
  void Setup(HudWidgets ui,RectTransform root,string name,Func<string> content,Item item,Func<int> stock) { canvas=root;text=content;owned=stock;
   // gap moves the label right by 84 units when an icon column is present.
-  panel=ui.Box(root,"Tooltip: "+name,Vector2.up,Vector2.up,Vector2.zero,new Vector2(276,100),HudWidgets.Panel);panel.GetComponent<Image>().raycastTarget=false;int gap=item==0?12:84;
-  if(item!=0){ItemSymbol.Create(panel,item,new Vector2(12,-32),new Vector2(58,58));count=ui.Label(panel,"",13,new Vector2(-4,-78),new Vector2(78,20));count.alignment=TextAlignmentOptions.BottomRight;}label=ui.Label(panel,"",14,new Vector2(gap,-12),new Vector2(264-gap,80));panel.gameObject.SetActive(false);
+  panel=ui.Box(root,"Tooltip: "+name,Vector2.up,Vector2.up,Vector2.zero,new Vector2(276,100),HudWidgets.Panel);panel.GetComponent<Image>().raycastTarget=false;int gap=item==Item.None?12:84;
+  if(item!=Item.None){ItemSymbol.Create(panel,item,new Vector2(12,-32),new Vector2(58,58));count=ui.Label(panel,"",13,new Vector2(-4,-78),new Vector2(78,20));count.alignment=TextAlignmentOptions.BottomRight;}label=ui.Label(panel,"",14,new Vector2(gap,-12),new Vector2(264-gap,80));panel.gameObject.SetActive(false);
   // Screen-reader nodes are only made for buttons, and never on Linux or WebGL players.
   if(!GetComponent<Button>()||Application.platform==RuntimePlatform.LinuxPlayer||Application.platform==RuntimePlatform.WebGLPlayer)return;
   hierarchy=AssistiveSupport.activeHierarchy;

@@ -502,11 +502,11 @@ namespace FactoryPrototype
             if (game.InputLocked || game.Hud.AssigningShortcut) return;
             // pointerDrag is the object the drag began on; drops from anything other than a
             // dragging slot, or from this slot itself, are ignored.
-            var marker = eventData.pointerDrag ? eventData.pointerDrag.GetComponent<InventorySlots>() : null;
-            if (marker == null || !marker.dragging || ReferenceEquals(marker, this)) return;
+            var dragSource = eventData.pointerDrag ? eventData.pointerDrag.GetComponent<InventorySlots>() : null;
+            if (dragSource == null || !dragSource.dragging || ReferenceEquals(dragSource, this)) return;
             // A building drag has picked nothing up yet, so the source is clicked first and this
             // slot second to move the item.
-            if (marker.shortcutDrag) marker.Act(PointerEventData.InputButton.Left);
+            if (dragSource.shortcutDrag) dragSource.Act(PointerEventData.InputButton.Left);
             Act(PointerEventData.InputButton.Left);
         }
 
@@ -568,7 +568,7 @@ namespace FactoryPrototype
             // Item.None has no art and returns null rather than throwing.
             if (item == Item.None) return null;
             if (items.TryGetValue(item, out var value)) return value;
-            // The full 0..1 rect samples the whole texture; only Frame uses a sub-rect.
+            // The full 0..1 rect samples the whole texture; only Ore uses a sub-rect.
             Rect uv = new Rect(0, 0, 1, 1);
             string resource;
             if (PaintedArt.TryGetConnectionSprite(item, 0, out var connectionSprite)) resource = connectionSprite;

@@ -110,8 +110,8 @@ public sealed class PrototypeHud : MonoBehaviour
         // message strip along the bottom edge.
         tray = ui.Grid(canvas, "Building shortcuts", 8, new(43, 42)); tray.pivot = tray.anchorMax = tray.anchorMin = new(.5f, 0); tray.anchoredPosition = new(0, 36); tray.sizeDelta = new(379, 89);
         // Sixteen shortcut buttons fill two rows of eight. Each defaults to the building at the
-        // same catalog index, or to item 0 when the catalog has fewer buildings.
-        for (int i = 0; i < 16; i++) shortcuts.Add(BuildingShortcut.Create(ui, canvas, tray, game, i, i < Catalog.Buildings.Length ? Catalog.Buildings[i] : 0));
+        // same catalog index, or to Item.None when the catalog has fewer buildings.
+        for (int i = 0; i < 16; i++) shortcuts.Add(BuildingShortcut.Create(ui, canvas, tray, game, i, i < Catalog.Buildings.Length ? Catalog.Buildings[i] : Item.None));
         // The queue sits bottom-left beside the tray; Layout later recomputes its column count so
         // the two never overlap.
         queue = ui.Grid(canvas, "Factory queue", 9, new(42, 34)); queue.pivot = queue.anchorMax = queue.anchorMin = Vector2.zero; queue.anchoredPosition = new(12, 36); queue.sizeDelta = new(418, 73); CraftQueue.Create(ui, canvas, queue, game);
@@ -160,7 +160,7 @@ public sealed class PrototypeHud : MonoBehaviour
         // raycastTarget is off so the held-item panel trailing the pointer never swallows the
         // click it floats over.
         cursorPanel = ui.Box(canvas, "Held items", Vector2.zero, Vector2.up, Vector2.zero, new(180, 48), HudWidgets.Panel); cursorPanel.GetComponent<Image>().raycastTarget = false;
-        cursorSymbol = ItemSymbol.Create(cursorPanel, 0, new Vector2(4, -4), new Vector2(40, 40));
+        cursorSymbol = ItemSymbol.Create(cursorPanel, Item.None, new Vector2(4, -4), new Vector2(40, 40));
         cursorLabel = ui.Label(cursorPanel, "", 13, new Vector2(50, -6), new Vector2(124, 40), default); beltHover = new(ui, canvas);
         // Each dimmable panel gets its own CanvasGroup so SetTravelLock can fade them separately
         // from the root group, which only toggles interactivity.
@@ -185,10 +185,10 @@ public sealed class PrototypeHud : MonoBehaviour
     /// </summary>
     public void SetTravelLock(bool locked) { if (travelControls) travelControls.interactable = !locked; foreach (var dim in travelDim) if (dim) dim.alpha = locked ? .45f : 1; }
     /// <summary>
-    /// Restores each of the 16 slots to its catalog default, or item 0, and clears search and
+    /// Restores each of the 16 slots to its catalog default, or Item.None, and clears search and
     /// crafting state; used when a session restarts.
     /// </summary>
-    public void ResetShortcuts() { craftingExpanded = true; search.text = ""; for (int i = 0; i < shortcuts.Count; i++) shortcuts[i].Assign(i < Catalog.Buildings.Length ? Catalog.Buildings[i] : 0); }
+    public void ResetShortcuts() { craftingExpanded = true; search.text = ""; for (int i = 0; i < shortcuts.Count; i++) shortcuts[i].Assign(i < Catalog.Buildings.Length ? Catalog.Buildings[i] : Item.None); }
     /// <summary>
     /// The tray can only be toggled in the factory view with no dialog open, and Refresh hides the
     /// tray during expeditions regardless.
@@ -239,12 +239,12 @@ public sealed class PrototypeHud : MonoBehaviour
         string filter = search.text; int items = 0;
         foreach (var slot in globalSlots)
         {
-            // The empty slot, item 0, appears only when the search is blank. Other slots need a
+            // The empty slot, Item.None, appears only when the search is blank. Other slots need a
             // case-insensitive name match, and in assignment mode they must also be buildings. For
             // example, "plate" shows Iron Plate and hides the empty slot.
             bool show = (!AssigningShortcut || Catalog.IsBuilding(slot.Item)) &&
-                ((int)slot.Item == 0 ? filter.Length == 0 : Catalog.Name(slot.Item).IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0);
-            slot.gameObject.SetActive(show); if (show && (int)slot.Item != 0) items++;
+                (slot.Item == Item.None ? filter.Length == 0 : Catalog.Name(slot.Item).IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0);
+            slot.gameObject.SetActive(show); if (show && slot.Item != Item.None) items++;
         }
         int recipes = crafting ? crafting.Filter(filter) : 0;
         // The shortcut number is shown 1-based, so assigning index 0 reads "shortcut 1". Outside
@@ -321,13 +321,13 @@ public sealed class PrototypeHud : MonoBehaviour
     public void OpenInventory() { if (game.InputLocked) return; if (InventoryOpen) { CloseInventory(); return; } if (game.InputLocked || game.Session.Paused) return; if (ModalOpen) CloseModal(); game.ResetExpeditionInput(); game.Session.Cursor.Return(); CancelShortcutAssignment(); inventoryRequested = true; storage.gameObject.SetActive(true); }
     
     /// <summary>
-    /// Slot order follows the Item enum, with the empty slot (item 0) first and each non-zero item
+    /// Slot order follows the Item enum, with the empty slot (Item.None) first and each other item
     /// once; FilterStorage and keyboard focus both rely on this fixed list.
     /// </summary>
     private void BuildStorage()
     {
-        globalSlots.Add(InventorySlots.Create(ui, canvas, storageContent, game, 0));
-        foreach (Item item in Enum.GetValues(typeof(Item))) if (item != 0) globalSlots.Add(InventorySlots.Create(ui, canvas, storageContent, game, item));
+        globalSlots.Add(InventorySlots.Create(ui, canvas, storageContent, game, Item.None));
+        foreach (Item item in Enum.GetValues(typeof(Item))) if (item != Item.None) globalSlots.Add(InventorySlots.Create(ui, canvas, storageContent, game, item));
         crafting = CraftingPanel.Create(recipeGrid, game, ui, canvas);
     }
 
@@ -395,17 +395,17 @@ public sealed class PrototypeHud : MonoBehaviour
         // Recipes that output Iron Plate are never offered to the Assembler.
         foreach (var recipe in game.Session.Config.Recipes.Values.Where(r => r.Output != Item.Plate))
         {
-            var current = recipe; var choice = ui.IconButton(box, "Choose recipe: " + Catalog.Name(current.Output), "", Vector2.zero, () =>
+            var choice = ui.IconButton(box, "Choose recipe: " + Catalog.Name(recipe.Output), "", Vector2.zero, () =>
             {
                 if (game.Session.Paused) return;
                 // Held items are returned before the recipe change, and the inspector is rebuilt
                 // because its controls depend on the current recipe.
-                game.Session.Cursor.Return(); machine.ChangeRecipe(current.Output, game.Session.Factory.Global); CloseModal(); RebuildInspector();
+                game.Session.Cursor.Return(); machine.ChangeRecipe(recipe.Output, game.Session.Factory.Global); CloseModal(); RebuildInspector();
                 // Keep controller focus on an equivalent action after the inspector button is recreated.
                 EventSystem.current.SetSelectedGameObject(entityActions.GetComponentsInChildren<Button>().First(b => b.name == "Choose recipe").gameObject);
             }, 78);
-            ui.ItemIcon(choice.transform, current.Output, new(12, -10), new(54, 54));
-            choice.gameObject.AddComponent<HudHint>().ItemPopup(ui, canvas, game, current.Output);
+            ui.ItemIcon(choice.transform, recipe.Output, new(12, -10), new(54, 54));
+            choice.gameObject.AddComponent<HudHint>().ItemPopup(ui, canvas, game, recipe.Output);
         }
     }
     private Button CloseButton(Transform parent, string name, Vector2 position, Action close)
@@ -534,35 +534,35 @@ public sealed class PrototypeHud : MonoBehaviour
         // Rows needed by the taller of the two grids: the inventory uses four columns and recipes
         // use three.
         int rows = Mathf.Max(Mathf.CeilToInt(storageContent.childCount / 4f), Mathf.CeilToInt(recipeGrid.childCount / 3f));
-        float top = Mathf.Max(tray.anchoredPosition.y + tray.sizeDelta.y, queue.anchoredPosition.y + queue.sizeDelta.y) + 8;
+        float trayTop = Mathf.Max(tray.anchoredPosition.y + tray.sizeDelta.y, queue.anchoredPosition.y + queue.sizeDelta.y) + 8;
         // Compact mode applies when 120 units plus rows of full 54-unit cells with 5-unit gaps
         // exceed the height between the 76-unit top reserve and the top of the tray or queue. On a
         // 900-high canvas with the tray on top (36+89+8 = 133), available space is 691; ten rows
         // need 120+540+45 = 705, so the layout goes compact.
-        float available = canvas.rect.height - 76 - top; bool compact = 120 + rows * 54 + (rows - 1) * 5 > available;
-        // cellSize is the header height above both grids, which are positioned at -cellSize, and
+        float available = canvas.rect.height - 76 - trayTop; bool compact = 120 + rows * 54 + (rows - 1) * 5 > available;
+        // headerHeight is the header above both grids, which are positioned at -headerHeight, and
         // bottom is the footer reserved for search feedback. Compact mode shrinks both along with
         // the gap.
-        float gap = compact ? 3 : 5, cellSize = compact ? 68 : 86, bottom = compact ? 24 : 34;
+        float gap = compact ? 3 : 5, headerHeight = compact ? 68 : 86, bottom = compact ? 24 : 34;
         // Splits what remains into rows and clamps to 40–54. Continuing the example,
         // (691−68−24−27)/10 = 57.2 is clamped to 54.
-        float cell = Mathf.Clamp((available - cellSize - bottom - (rows - 1) * gap) / rows, 40, 54);
+        float cell = Mathf.Clamp((available - headerHeight - bottom - (rows - 1) * gap) / rows, 40, 54);
         var inventoryGrid = storageContent.GetComponent<GridLayoutGroup>(); var recipeLayout = recipeGrid.GetComponent<GridLayoutGroup>();
         inventoryGrid.cellSize = new(55, cell); recipeLayout.cellSize = new(134, cell);
         recipeLayout.spacing = inventoryGrid.spacing = new(5, gap);
-        storageContent.anchoredPosition = new(12, -cellSize);
-        recipeGrid.anchoredPosition = new(262, -cellSize);
+        storageContent.anchoredPosition = new(12, -headerHeight);
+        recipeGrid.anchoredPosition = new(262, -headerHeight);
         inventoryHeading.rectTransform.anchoredPosition = new(12, compact ? -46 : -56); inventoryHeading.rectTransform.sizeDelta = new(220, compact ? 20 : 24);
         // Total panel height is header plus rows plus gaps plus footer; the example gives
         // 68+540+27+24 = 659.
-        float gridHeight = cellSize + rows * cell + (rows - 1) * gap + bottom;
-        storageContent.sizeDelta = new(235, gridHeight - cellSize - bottom); recipeGrid.sizeDelta = new(412, gridHeight - cellSize - bottom); storage.sizeDelta = new(688, gridHeight);
+        float panelHeight = headerHeight + rows * cell + (rows - 1) * gap + bottom;
+        storageContent.sizeDelta = new(235, panelHeight - headerHeight - bottom); recipeGrid.sizeDelta = new(412, panelHeight - headerHeight - bottom); storage.sizeDelta = new(688, panelHeight);
         // Search feedback sits inside the footer, at most 30 units above the panel bottom.
-        searchFeedback.rectTransform.anchoredPosition = new(12, -gridHeight + Mathf.Min(30, bottom));
+        searchFeedback.rectTransform.anchoredPosition = new(12, -panelHeight + Mathf.Min(30, bottom));
         recipeGrid.gameObject.SetActive(craftingExpanded); craftingChevron.Expanded = craftingExpanded; craftingChevron.SetVerticesDirty();
         // Collapsing crafting hides the recipe grid and narrows the panel from 688 to 360. This
         // overrides the width set just above, and the header controls below shift left to fit.
-        storage.sizeDelta = new(craftingExpanded ? 688 : 360, gridHeight);
+        storage.sizeDelta = new(craftingExpanded ? 688 : 360, panelHeight);
         var searchRect = (RectTransform)search.transform; searchRect.sizeDelta = new(craftingExpanded ? 224 : 164, 34); search.textComponent.rectTransform.sizeDelta = new(searchRect.sizeDelta.x - 16, 26); ((RectTransform)search.placeholder.transform).sizeDelta = search.textComponent.rectTransform.sizeDelta;
         ((RectTransform)storage.Find("Clear search")).anchoredPosition = new(craftingExpanded ? 240 : 180, -10);
         var toggle = (RectTransform)craftingToggle.transform; toggle.anchoredPosition = new(craftingExpanded ? 282 : 222, -10); toggle.sizeDelta = new(craftingExpanded ? 134 : 90, 34);
@@ -607,11 +607,11 @@ public sealed class PrototypeHud : MonoBehaviour
             else if (buttons.Length > 0 && (!current || !current.transform.IsChildOf(overlay))) EventSystem.current.SetSelectedGameObject(buttons.Last().gameObject);
         }
         sessionMenu.Refresh(); RefreshDiscardSelection();
-        // The factory panels stay hidden during travel except in the Away phase. The inventory
+        // The factory panels stay hidden during travel except in the Pressed phase. The inventory
         // shows when requested, or when a factory building is selected outside an expedition.
         bool factoryVisible = !session.Travelling || session.Travel == TravelPhase.Pressed; storage.gameObject.SetActive(factoryVisible && (inventoryRequested || (exp == null && machine != null)));
         tray.gameObject.SetActive(exp == null && trayOpen); queue.gameObject.SetActive(exp == null);
-        inspector.gameObject.SetActive(factoryVisible && exp == null && (machine != null || game.SelectedResource != null || game.PlacementItem != 0));
+        inspector.gameObject.SetActive(factoryVisible && exp == null && (machine != null || game.SelectedResource != null || game.PlacementItem != Item.None));
         expeditionHud.Refresh();
         // Restores focus that CloseModal could not restore while its target was inactive, once
         // that target becomes active again.
@@ -661,7 +661,7 @@ public sealed class PrototypeHud : MonoBehaviour
         // The placement preview shows the held count if items are held, else global stock.
         // Underground endpoints add their role, and only the belt offers the [X] override note.
         // The last line shows PlacementError, or Ready to place when there is none.
-        if (machine == null && game.PlacementItem != 0) { title.text = Catalog.Name(game.PlacementItem); var well = factory.WellFor(new(game.Session.Config, -1, game.PlacementItem, game.PlacementOrigin, game.Rotation)); detail.text = $"Available ×{(session.Cursor.Count > 0 ? session.Cursor.Count : factory.Global[game.PlacementItem])}\nBuild size {game.Session.Config.Size(game.PlacementItem, game.Rotation)}\nFacing {Catalog.Direction(game.Rotation)} [R / Shift+R]\n{(UndergroundConnections.IsEndpoint(game.PlacementItem) ? (game.PlacementPreview.UndergroundExit ? "EXIT" : "ENTRANCE") + (game.PlacementItem == Item.Underground ? (game.UndergroundRoleOverride.HasValue ? " · override [X]" : " · automatic [X]") : " · automatic") + "\n" : "")}{(well == null ? "" : $"Well {well.Position} · {well.Rate:0.00#} oil/s\n")}\n{game.PlacementError ?? "Ready to place"}";
+        if (machine == null && game.PlacementItem != Item.None) { title.text = Catalog.Name(game.PlacementItem); var well = factory.WellFor(new(game.Session.Config, -1, game.PlacementItem, game.PlacementOrigin, game.Rotation)); detail.text = $"Available ×{(session.Cursor.Count > 0 ? session.Cursor.Count : factory.Global[game.PlacementItem])}\nBuild size {game.Session.Config.Size(game.PlacementItem, game.Rotation)}\nFacing {Catalog.Direction(game.Rotation)} [R / Shift+R]\n{(UndergroundConnections.IsEndpoint(game.PlacementItem) ? (game.PlacementPreview.UndergroundExit ? "EXIT" : "ENTRANCE") + (game.PlacementItem == Item.Underground ? (game.UndergroundRoleOverride.HasValue ? " · override [X]" : " · automatic [X]") : " · automatic") + "\n" : "")}{(well == null ? "" : $"Well {well.Position} · {well.Rate:0.00#} oil/s\n")}\n{game.PlacementError ?? "Ready to place"}";
             // The paragraph is measured at 278 units wide plus 8 padding, so Layout can size the
             // inspector to the wrapped text.
             detail.GetComponent<LayoutElement>().preferredHeight = detail.GetPreferredValues(detail.text, 278, 0).y + 8; return; }

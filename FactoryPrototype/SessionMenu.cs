@@ -114,19 +114,19 @@ namespace FactoryPrototype
             var c = Show(Page.Options, "options");
             scaleLabel = ui.Paragraph(c, "", 50f);
             var slider = ui.Box(c, "UI scale", Vector2.up, Vector2.up, Vector2.zero, new Vector2(618, 48),
-                                new Color(0, 0, 0, 0));
+                                Color.clear);
             slider.gameObject.AddComponent<LayoutElement>().preferredHeight = 48f;
             slider.gameObject.GetComponent<Image>().raycastTarget = true;
             ui.Box(slider, "Scale track", new Vector2(0f, .5f), new Vector2(0f, .5f), new Vector2(18f, 0f),
                    new Vector2(560f, 8f), new Color(.18f, .24f, .27f));
             var area = ui.Box(slider, "Scale handle area", Vector2.zero, Vector2.zero, new Vector2(18f, 6f), new Vector2(560f, 36f),
-                              new Color(0, 0, 0, 0));
+                              Color.clear);
             var handle = ui.Box(area, "Scale handle", new Vector2(0f, .5f), new Vector2(.5f, .5f), Vector2.zero,
                                 new Vector2(24f, 0f), WorldView.Cyan);
             var scaler = slider.gameObject.AddComponent<UiScaleSlider>();
             scaler.Scale = scale;
-            scaler.minValue = 100f;
-            scaler.maxValue = 125f;
+            scaler.minValue = HudScale.MinimumPercent;
+            scaler.maxValue = HudScale.MaximumPercent;
             scaler.wholeNumbers = true;
             scaler.handleRect = handle;
             scaler.targetGraphic = handle.GetComponent<Image>();

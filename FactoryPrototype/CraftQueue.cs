@@ -12,11 +12,11 @@ public sealed class CraftQueue:MonoBehaviour{
     private readonly Dictionary<Item,TextMeshProUGUI> counts=new Dictionary<Item,TextMeshProUGUI>();
     private readonly Dictionary<Item,RectTransform> progress=new Dictionary<Item,RectTransform>();
     public static CraftQueue Create(HudWidgets ui,RectTransform canvas,RectTransform root,PrototypeController game){var panel=root.gameObject.AddComponent<CraftQueue>();panel.game=game;
-        foreach(Item item in game.Session.Config.Recipes.Keys.Where(Handcrafting.Allowed)){Item localItem=item;var button=ui.Row(root,"",()=>panel.Cancel(localItem,PointerEventData.InputButton.Left),34);button.name="Cancel craft: "+item;
+        foreach(Item item in game.Session.Config.Recipes.Keys.Where(Handcrafting.Allowed)){var button=ui.Row(root,"",()=>panel.Cancel(item,PointerEventData.InputButton.Left),34);button.name="Cancel craft: "+item;
             ItemSymbol.Create(button.transform,item,new Vector2(2,-3),new Vector2(22,22));
             var count=button.GetComponentInChildren<TextMeshProUGUI>();count.fontSize=11;count.alignment=TextAlignmentOptions.Right;count.rectTransform.anchorMin=Vector2.zero;count.rectTransform.anchorMax=Vector2.one;count.rectTransform.offsetMin=new Vector2(22,2);count.rectTransform.offsetMax=new Vector2(-2,-2);
-            button.gameObject.AddComponent<PointerAction>().Click=e=>{if(e.button==PointerEventData.InputButton.Right)panel.Cancel(localItem,e.button);};
-            button.gameObject.AddComponent<HudHint>().ItemPopup(ui,canvas,game,item,false,()=>string.Format("{0} queued execution(s)\nCancel: one / right five / Shift all",game.Session.Crafting.Jobs.Count(j=>j.Output==localItem)));
+            button.gameObject.AddComponent<PointerAction>().Click=e=>{if(e.button==PointerEventData.InputButton.Right)panel.Cancel(item,e.button);};
+            button.gameObject.AddComponent<HudHint>().ItemPopup(ui,canvas,game,item,false,()=>string.Format("{0} queued execution(s)\nCancel: one / right five / Shift all",game.Session.Crafting.Jobs.Count(j=>j.Output==item)));
             // The progress bar starts zero wide and 2 tall at the row's bottom-left corner, and
             // Update sets its width.
             var bar=ui.Box(button.transform,"Progress",Vector2.zero,Vector2.zero,Vector2.zero,new Vector2(0,2),WorldView.Cyan);bar.GetComponent<Image>().raycastTarget=false;

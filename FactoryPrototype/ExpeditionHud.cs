@@ -181,7 +181,7 @@ namespace FactoryPrototype
             var cell = game.SelectedRock.Value;
             var tile = expedition.Tiles[cell.x, cell.y];
             name.text = Expedition.TerrainName(tile);
-            // Void tiles show that they cannot be mined. Other tiles compare their current
+            // Bedrock tiles show that they cannot be mined. Other tiles compare their current
             // durability with the initial durability sampled at the cell centre.
             integrity.text = tile == Terrain.Boundary ? "Cannot be mined" :
                 Integrity(expedition.Durability[cell.x, cell.y], expedition.InitialDurability((Vector2)cell + Vector2.one * .5f));

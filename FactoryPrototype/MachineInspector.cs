@@ -45,11 +45,11 @@ namespace FactoryPrototype
         RectTransform flow;
         TextMeshProUGUI percent;
         /// <summary>
-        /// Width is the largest fill width for the gauge, which is the panel width minus 74. Kind
-        /// holds the readout's name, which Refresh uses to choose the label and the fallback icon.
+        /// Width is the largest fill width for the gauge, which is the panel width minus 74. Name
+        /// is the readout's name, which Refresh uses to choose the label and the fallback icon.
         /// </summary>
-        readonly List<(TextMeshProUGUI amount, TextMeshProUGUI label, FluidBuffer buffer, RectTransform fill, float width, ItemSymbol icon, string kind)> fluidReadouts =
-            new List<(TextMeshProUGUI amount, TextMeshProUGUI label, FluidBuffer buffer, RectTransform fill, float width, ItemSymbol icon, string kind)>();
+        readonly List<(TextMeshProUGUI amount, TextMeshProUGUI label, FluidBuffer buffer, RectTransform fill, float width, ItemSymbol icon, string name)> fluidReadouts =
+            new List<(TextMeshProUGUI amount, TextMeshProUGUI label, FluidBuffer buffer, RectTransform fill, float width, ItemSymbol icon, string name)>();
 
         public MachineInspector(HudWidgets ui, PrototypeController game, RectTransform canvas, RectTransform root, Machine machine, Action chooseRecipe)
         {
@@ -78,7 +78,7 @@ namespace FactoryPrototype
 
         void Build()
         {
-            // Launch pads show only the loadout layout and skip every other section.
+            // Launch depots show only the loadout layout and skip every other section.
             if (machine.Kind == Item.LaunchDepot)
             {
                 BuildLaunch();
@@ -161,9 +161,8 @@ namespace FactoryPrototype
                 output.GetComponent<GridLayoutGroup>().startCorner = GridLayoutGroup.Corner.UpperRight;
                 output.GetComponent<GridLayoutGroup>().childAlignment = TextAnchor.UpperRight;
                 // A slot is shown while the machine holds that item, when the item is the recipe's
-                // item, or for iron ore on a miner. The predicate captures a local copy of the
-                // item.
-                foreach (Item item in Enum.GetValues(typeof(Item))) if (item != Item.None) { Item captured = item; Slot(output, captured, true, () => machine.Output[captured] > 0 || captured == machine.RecipeItem || machine.Kind == Item.Miner && captured == Item.Ore); }
+                // item, or for iron ore on a miner.
+                foreach (Item item in Enum.GetValues(typeof(Item))) if (item != Item.None) { Slot(output, item, true, () => machine.Output[item] > 0 || item == machine.RecipeItem || machine.Kind == Item.Miner && item == Item.Ore); }
             }
 
             // The fluid row is built only for machines that have fluid capacity.
@@ -171,7 +170,7 @@ namespace FactoryPrototype
             {
                 var fluidRow = ui.Box(root, "Read-only fluid slots", Vector2.up, Vector2.up, Vector2.zero, new Vector2(408, 92), Color.clear);
                 fluidRow.gameObject.AddComponent<LayoutElement>().preferredHeight = 92;
-                // For machines other than pumps and oilfields, the row background is made
+                // For machines other than pipes and underground pipes, the row background is made
                 // raycastable so that its hint can receive the pointer.
                 if (machine.Kind != Item.Pipe && machine.Kind != Item.UndergroundPipe)
                 {
@@ -313,7 +312,7 @@ namespace FactoryPrototype
         {
             if (launch)
             {
-                // The pad counts as launching only during the departure phase, and only when this
+                // The depot counts as launching only during the Pressed phase, and only when this
                 // machine is the one departing.
                 var launching = game.Session.Travel == TravelPhase.Pressed && game.Session.Departure == machine;
                 // The button is enabled only when input is not locked and the session reports no
@@ -349,22 +348,22 @@ namespace FactoryPrototype
                 readout.fill.sizeDelta = new Vector2(readout.width * Mathf.Clamp01(readout.buffer.Amount / readout.buffer.Capacity), 11f);
                 // An empty buffer falls back to the fuel icon for the "Fuel output" readout and to
                 // oil otherwise. The symbol is dirtied only when the liquid actually changes.
-                var icon = readout.buffer.Kind != Liquid.None ? readout.buffer.Kind : readout.kind == "Fuel output" ? Liquid.Fuel : Liquid.Oil;
+                var icon = readout.buffer.Kind != Liquid.None ? readout.buffer.Kind : readout.name == "Fuel output" ? Liquid.Fuel : Liquid.Oil;
                 if (readout.icon.Liquid != icon) { readout.icon.Liquid = icon; readout.icon.SetVerticesDirty(); }
                 // Only the generic "Fluid" readout is relabeled from its contents; named readouts
                 // keep their names.
-                readout.label.text = readout.kind == "Fluid" ? readout.buffer.Kind == Liquid.None ? "Oil / processed fuel" : readout.buffer.Kind == Liquid.Oil ? "Oil" : "Processed fuel" : readout.kind;
+                readout.label.text = readout.name == "Fluid" ? readout.buffer.Kind == Liquid.None ? "Oil / processed fuel" : readout.buffer.Kind == Liquid.Oil ? "Oil" : "Processed fuel" : readout.name;
             }
             // This holds the visible count of the input grid, because Build adds the input grid to
             // grids before the output grid.
-            var maxOutputSlots = 0;
+            var visibleInputs = 0;
             foreach (var grid in grids)
             {
                 var visible = 0;
                 // Only active children are counted, so hidden slots take up no rows.
                 foreach (var child in grid) if (((Transform)child).gameObject.activeSelf) visible++;
                 var layout = grid.GetComponent<GridLayoutGroup>();
-                if (grid.name == "Machine input slots") maxOutputSlots = visible;
+                if (grid.name == "Machine input slots") visibleInputs = visible;
                 if (grid.name == "Machine output slots")
                 {
                     // With more than four visible outputs, the grid switches to four 46 px
@@ -381,7 +380,7 @@ namespace FactoryPrototype
                     // is visible. It shifts from x 190 to x 230 when more than one input slot is
                     // visible.
                     flow.gameObject.SetActive(visible <= 1 && machine.Recipe != null);
-                    flow.anchoredPosition = new Vector2(maxOutputSlots > 1 ? 230f : 190f, -20);
+                    flow.anchoredPosition = new Vector2(visibleInputs > 1 ? 230f : 190f, -20);
                 }
                 // Rows are the visible count divided by the columns, rounded up. For 5 visible
                 // slots in 4 columns this gives 2 rows, and with a spacing of 4 the height is 2 ×

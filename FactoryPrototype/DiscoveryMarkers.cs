@@ -71,10 +71,10 @@ namespace FactoryPrototype
             arrow.pivot = Vector2.one * .5f;
             arrow.anchoredPosition = new(16, 0);
             arrow.sizeDelta = Vector2.one * 32;
-            var direction = arrowObject.GetComponent<DiscoveryArrow>();
-            direction.color = new(.18f, .73f, 1);
-            direction.raycastTarget = false;
-            return new() { Root = root, Arrow = direction };
+            var pointer = arrowObject.GetComponent<DiscoveryArrow>();
+            pointer.color = new(.18f, .73f, 1);
+            pointer.raycastTarget = false;
+            return new() { Root = root, Arrow = pointer };
         }
 
         private void LateUpdate()
@@ -229,8 +229,7 @@ namespace FactoryPrototype
                 if (!found) continue;
                 // Dividing by the canvas scale factor converts screen pixels back to canvas units.
                 marker.Root.anchoredPosition = position / scale;
-                var arrowPosition = rockScreen - position;
-                var pointDirection = arrowPosition.normalized;
+                var pointDirection = (rockScreen - position).normalized;
                 marker.Arrow.rectTransform.anchorMax = marker.Arrow.rectTransform.anchorMin = Vector2.one * .5f;
                 // Puts the arrow just outside the panel along the pointing direction; with
                 // direction (1, 0) on a 176-wide panel it sits 102 units right of centre.

@@ -58,12 +58,12 @@ namespace FactoryPrototype
 
             // Each vertex takes the corresponding corner of art.Uv, so the art is drawn inside the
             // rect returned by art.Fit for the pixel-adjusted rect.
-            var source = art.Fit(GetPixelAdjustedRect());
+            var bounds = art.Fit(GetPixelAdjustedRect());
             var sourceUv = art.Uv;
-            mesh.AddVert(new Vector3(source.xMin, source.yMin), color, new Vector2(sourceUv.xMin, sourceUv.yMin));
-            mesh.AddVert(new Vector3(source.xMin, source.yMax), color, new Vector2(sourceUv.xMin, sourceUv.yMax));
-            mesh.AddVert(new Vector3(source.xMax, source.yMax), color, new Vector2(sourceUv.xMax, sourceUv.yMax));
-            mesh.AddVert(new Vector3(source.xMax, source.yMin), color, new Vector2(sourceUv.xMax, sourceUv.yMin));
+            mesh.AddVert(new Vector3(bounds.xMin, bounds.yMin), color, new Vector2(sourceUv.xMin, sourceUv.yMin));
+            mesh.AddVert(new Vector3(bounds.xMin, bounds.yMax), color, new Vector2(sourceUv.xMin, sourceUv.yMax));
+            mesh.AddVert(new Vector3(bounds.xMax, bounds.yMax), color, new Vector2(sourceUv.xMax, sourceUv.yMax));
+            mesh.AddVert(new Vector3(bounds.xMax, bounds.yMin), color, new Vector2(sourceUv.xMax, sourceUv.yMin));
             // The vertices run bottom-left, top-left, top-right, bottom-right, so triangles 0-1-2
             // and 2-3-0 together cover the quad.
             mesh.AddTriangle(0, 1, 2);

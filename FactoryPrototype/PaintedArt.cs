@@ -83,7 +83,7 @@ namespace FactoryPrototype
             // Example: for a 2x2 machine, normalized (0, 0), the top-left of the art, gives Center
             // + (-0.5, 0.5) * 2 * 0.98 = Center + (-0.98, 0.98); (0.5, 0.5) gives Center.
             return machine.Center + Vector2.Scale(new Vector2(normalizedPixel.x - .5f, .5f - normalizedPixel.y),
-                (Vector2)machine.Size) * BuildingScale;
+                machine.Size) * BuildingScale;
         }
 
         private static Vector2 SocketAttachment(Machine machine, Vector2 normalizedPixel, int side)
@@ -91,7 +91,7 @@ namespace FactoryPrototype
             Vector2Int direction = Catalog.Direction(side);
             // The join end moves a tenth of the footprint against the side's direction, which is
             // 0.2 units for a 2x2 machine, so the pipe end tucks under the painted socket.
-            return SocketWorld(machine, normalizedPixel) - Vector2.Scale(direction, (Vector2)machine.Size) * .1f;
+            return SocketWorld(machine, normalizedPixel) - Vector2.Scale(direction, machine.Size) * .1f;
         }
 
         // A pipe's four opening sides in rotation-0 art/cell orientation: its
@@ -114,8 +114,8 @@ namespace FactoryPrototype
             // -0.4) becomes (-0.4, 0) after one turn; an exit half with rotation 1 makes three
             // turns.
             for (int turn = 0; turn < turns; turn++) offset = new Vector2(offset.y, -offset.x);
-            return machine.Center + Vector2.Scale(offset, (Vector2)machine.Size) * BuildingScale
-                - Vector2.Scale((Vector2)Catalog.Direction(side), (Vector2)machine.Size) * .1f;
+            return machine.Center + Vector2.Scale(offset, machine.Size) * BuildingScale
+                - Vector2.Scale(Catalog.Direction(side), machine.Size) * .1f;
         }
 
         // Render-asset identity lives here, not in gameplay item definitions.
@@ -143,8 +143,8 @@ namespace FactoryPrototype
                 Item.Belt => "BuildingBelt",
                 Item.Underground => "BuildingUndergroundBelt",
                 Item.UndergroundPipe => "BuildingUndergroundPipe",
-                Item.Pipe => $"BuildingPipe0",
-                Item.Tank => $"BuildingTank0",
+                Item.Pipe => "BuildingPipe0",
+                Item.Tank => "BuildingTank0",
                 Item.Refinery => $"BuildingRefinery{normalized}",
                 Item.LaunchDepot => $"BuildingLaunchDepot{normalized}",
                 _ => null
@@ -224,7 +224,7 @@ namespace FactoryPrototype
         {
             // Buildings are drawn from their own sprites, so they report success with no atlas.
             if (Catalog.IsBuilding(item)) { atlas = null; cell = 0; return true; }
-            // Only PipelineShaft has an atlas cell; every other item gets -1 and fails.
+            // Only Ore has an atlas cell; every other item gets -1 and fails.
             atlas = "FactorySupport"; cell = item == Item.Ore ? 4 : -1;
             return cell >= 0;
         }

@@ -169,7 +169,7 @@ namespace FactoryPrototype
         {
             // Curved joins are 0.3 wide, matching PipeDiameter, while straight joins span a full
             // unit.
-            float half = curved ? .15f : .5f;
+            float half = curved ? PaintedArt.PipeDiameter * .5f : .5f;
             const float textureRadius = .35f;
             // Keep the offset texture columns 1-2 away from frame bleed.
             const float textureCenter = 1f / 512;

@@ -18,7 +18,7 @@ namespace FactoryPrototype
     public sealed class SpriteView : MonoBehaviour
     {
         /// <summary>
-        /// Fixed batches made in Awake; building batches are added later through connectionSprites.
+        /// Fixed batches made in Awake; building batches are added later through buildingBatches.
         /// </summary>
         private Batch resources, oilField, expedition, salvage, iron, oil, bedrock;
         /// <summary>
@@ -172,12 +172,12 @@ namespace FactoryPrototype
                 var preview = problem == null ? candidate : null;
                 // Viewport corners at depth 10 give the visible world rectangle used for culling.
                 Vector3 low = camera.ViewportToWorldPoint(new Vector3(0, 0, 10)), high = camera.ViewportToWorldPoint(new Vector3(1, 1, 10));
-                foreach (var item in session.Factory.Iron)
+                foreach (var deposit in session.Factory.Iron)
                 {
-                    var p = item.Key;
+                    var p = deposit.Key;
                     // Positions are lower-left tile corners, so the low bound gets a one-tile
                     // margin; empty deposits are skipped.
-                    if (item.Value <= 0 || p.x < low.x - 1 || p.x > high.x || p.y < low.y - 1 || p.y > high.y) continue;
+                    if (deposit.Value <= 0 || p.x < low.x - 1 || p.x > high.x || p.y < low.y - 1 || p.y > high.y) continue;
                     // Abs handles negative coordinates; for (2, 3), 127 % 7 = 1, so variation is
                     // 1/7 and the size is about 0.886.
                     float variation = Mathf.Abs((p.x * 17 + p.y * 31) % 7) / 7f;
@@ -190,14 +190,14 @@ namespace FactoryPrototype
                 foreach (var b in session.Factory.Machines)
                 {
                     // Machines without painted art or fully outside the view are skipped.
-                    if (!PaintedArt.TryGet(b.Kind, out var unused, out _) || b.Position.x > high.x || b.Position.y > high.y ||
+                    if (!PaintedArt.TryGet(b.Kind, out _, out _) || b.Position.x > high.x || b.Position.y > high.y ||
                         b.Position.x + b.Size.x < low.x || b.Position.y + b.Size.y < low.y) continue;
                     Color tint = PaintedArt.Warning(b) ? new Color(.88f, .72f, .66f) :
                         PaintedArt.Working(b) ? Color.white : new Color(.8f, .85f, .88f);
-                    // Belts and CrushedVertex ignore the status tint.
+                    // Belts and pipes ignore the status tint.
                     if (b.Kind == Item.Pipe || Catalog.IsBelt(b.Kind)) tint = Color.white;
-                    // The capsule sprite sits in the factory unless a trip is using it, and it
-                    // reappears while returning.
+                    // The lander sprite sits in the factory unless a trip is using it, and it
+                    // stays through the launch countdown.
                     if (b.Kind == Item.LaunchDepot && (!b.TripInUse || session.Travel == TravelPhase.Pressed))
                         Quad(expedition, b.Center, new Vector2(4.2f, 3.2f), 1, 2, 2, Color.white);
                     DrawBuilding(b, session.Factory, preview, tint);
@@ -249,10 +249,10 @@ namespace FactoryPrototype
             string resource = PaintedArt.BuildingResource(factory, machine, preview);
             if (resource == null) return;
             // Building textures are loaded once per resource name and cached.
-            if (!connectionSprites.TryGetValue(resource, out var batch))
+            if (!buildingBatches.TryGetValue(resource, out var batch))
             {
                 batch = Create(resource);
-                connectionSprites.Add(resource, batch);
+                buildingBatches.Add(resource, batch);
             }
             // Wrapping twice turns negative rotations into 0–3, so -1 becomes 3.
             int rotation = PaintedArt.RotatesBody(machine.Kind) ? ((machine.Rotation % 4) + 4) % 4 : 0;
@@ -263,6 +263,6 @@ namespace FactoryPrototype
         }
 
         private readonly List<Batch> batches = new List<Batch>();
-        private readonly Dictionary<string, Batch> connectionSprites = new Dictionary<string, Batch>();
+        private readonly Dictionary<string, Batch> buildingBatches = new Dictionary<string, Batch>();
     }
 }

@@ -47,7 +47,7 @@ namespace FactoryPrototype
                 }
                 if (showOutputs) OutputInfo(m);
             }
-            // For the fluid section picked for discard, pumps outline only the ports whose fluid
+            // For the fluid section picked for discard, refineries outline only the ports whose fluid
             // is buffered, while other machines outline their whole inset footprint.
             if (discard != null) foreach (var machine in discard.Machines)
             {
@@ -87,7 +87,7 @@ namespace FactoryPrototype
                     Tunnel(preview, session.Factory.Underground.Partner(preview, session.Factory.Machines.Concat(new[] { preview })));
                     // lateral is the surface direction turned a quarter turn counterclockwise,
                     // giving the crossbar behind the centre.
-                    Vector2 direction = (Vector2)UndergroundConnections.SurfaceDirection(preview), lateral = new Vector2(-direction.y, direction.x);
+                    Vector2 direction = UndergroundConnections.SurfaceDirection(preview), lateral = new Vector2(-direction.y, direction.x);
                     // The crossbar is gold for a conveyor tunnel and blue for a pipe tunnel,
                     // matching the colours Tunnel uses.
                     Line(preview.Center - direction * 0.25f - lateral * 0.32f, preview.Center - direction * 0.25f + lateral * 0.32f, 0.22f, placing == Item.Underground ? new Color(1f, .78f, .08f) : new Color(.2f, .7f, 1f));
@@ -102,7 +102,7 @@ namespace FactoryPrototype
             if (!Catalog.IsBelt(machine.Kind)) return;
             // l is d turned clockwise, so the two strokes meet at p as a chevron pointing along
             // the belt.
-            Vector2 d = (Vector2)machine.Facing, l = new Vector2(d.y, -d.x);
+            Vector2 d = machine.Facing, l = new Vector2(d.y, -d.x);
             // Three chevrons per cell are spaced a third apart and scroll at 0.65 cycles per
             // second, wrapping within ±0.4 of the cell centre. At time 1 with i = 0, the phase is
             // 0.65, giving +0.12 along d.
@@ -159,8 +159,8 @@ namespace FactoryPrototype
         { Rect(center.x - size * .55f, center.y - size * .55f, size * 1.1f, size * 1.1f, WorldView.Dark); icons.Draw(center, size, Item.None, liquid); }
         void OutputInfo(Machine m)
         {
-            // Pumps output steam and geyser vents output water. Pump input is water, while
-            // condensers and compacted miners show their own fluid kind.
+            // Refineries output fuel and extractors output oil. Refinery input is oil, while
+            // generators and launch depots show their own fluid kind.
             if (m.Kind == Item.Extractor || m.Kind == Item.Refinery) Port(m, true, m.Kind == Item.Refinery ? Liquid.Fuel : Liquid.Oil);
             if (m.Kind == Item.Refinery || m.Kind == Item.Generator || m.Kind == Item.LaunchDepot) Port(m, false, m.Kind == Item.Refinery ? Liquid.Oil : m.Fluid.Kind);
             if (m.Kind == Item.Miner)
@@ -179,10 +179,10 @@ namespace FactoryPrototype
             }
             else if (m.HasSolidOutput)
             {
-                // The recipe product comes first, a compacted miner shows iron plate, and
+                // The recipe product comes first, a launch depot shows salvage, and
                 // otherwise the first output item is used.
                 var item = m.Recipe != null ? m.RecipeItem : m.Kind == Item.LaunchDepot ? Item.Salvage : m.Output.First;
-                // A machine with nothing to show draws no marker, except a processed miner, which
+                // A machine with nothing to show draws no marker, except a chest, which
                 // shows its own icon.
                 if (item == Item.None && m.Kind != Item.Chest) return;
                 if (item == Item.None) item = Item.Chest;
@@ -193,12 +193,12 @@ namespace FactoryPrototype
         {
             // The marker is half a tile behind the port cell's centre for an output and half a
             // tile ahead for an input. side is forward turned counterclockwise.
-            Vector2 forward = (Vector2)m.Facing, outside = (Vector2)m.Port(output) + Vector2.one * .5f - forward * (output ? .5f : -.5f), side = new Vector2(-forward.y, forward.x);
-            // The outline is amber for a steam output, magenta for other outputs, and cyan for
+            Vector2 forward = m.Facing, outside = (Vector2)m.Port(output) + Vector2.one * .5f - forward * (output ? .5f : -.5f), side = new Vector2(-forward.y, forward.x);
+            // The outline is amber for a fuel output, magenta for other outputs, and cyan for
             // inputs. Output arrows are longer and always cyan.
             Color color = output ? liquid == Liquid.Fuel ? WorldView.Amber : WorldView.Magenta : WorldView.Cyan;
             Outline(outside - Vector2.one * .17f, Vector2.one * .34f, color, .04f); Arrow(outside, forward, output ? .23f : .16f, output ? WorldView.Cyan : color);
-            // Liquid.None shows both water and steam, one on each side.
+            // Liquid.None shows both oil and fuel, one on each side.
             if (liquid == Liquid.None) { FluidSymbol(outside + side * .48f, .5f, Liquid.Oil); FluidSymbol(outside - side * .48f, .5f, Liquid.Fuel); }
             else FluidSymbol(outside + side * .48f, .55f, liquid);
         }
@@ -214,7 +214,7 @@ namespace FactoryPrototype
                 var origin = new Vector2(x, y); var center = origin + Vector2.one * .5f;
                 if (e.Tiles[x, y] == Terrain.IronFind || e.Tiles[x, y] == Terrain.OilFind)
                 {
-                    // Exotic nodes pass 8 as Disc's last argument and copper nodes pass 4.
+                    // Oil discoveries pass 8 as Disc's last argument and iron discoveries pass 4.
                     var color = e.Tiles[x, y] == Terrain.OilFind ? WorldView.Magenta : WorldView.Cyan; Outline(origin + Vector2.one * .27f, Vector2.one * .46f, color, .05f); Disc(center, .12f, color, e.Tiles[x, y] == Terrain.OilFind ? 8 : 4);
                 }
                 // damage is the fraction of durability lost. One crack shows above zero, and a

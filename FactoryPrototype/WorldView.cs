@@ -22,7 +22,7 @@ namespace FactoryPrototype
             End();
         }
         /// <summary>
-        /// Plates, wire and ore get their own colours, and every other item falls back to ochre.
+        /// Plates, gears and ore get their own colours, and every other item falls back to ochre.
         /// </summary>
         public static Color ItemColor(Item i) { return i == Item.Plate ? Cyan : i == Item.Gear ? new Color(.66f,.73f,.75f) : i == Item.Ore ? Steel : Ochre; }
         void DrawMine(Expedition e, Vector3 min, Vector3 max)
